@@ -1,0 +1,3 @@
+namespace WpdConverter.Core.Licensing;
+
+public enum LicenseState { Licensed, Trial, Expired, TrialExpired = Expired }
