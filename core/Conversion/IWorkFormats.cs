@@ -3,7 +3,7 @@ namespace WpdConverter.Core.Conversion;
 /// <summary>
 /// Apple iWork documents: package folders (.pages, .numbers, .key) count as single documents, not folders.
 /// </summary>
-public static class IWorkFormats
+public static partial class IWorkFormats
 {
     public static IEnumerable<string> CompoundExtensions { get; } = [".pages", ".numbers", ".key"];
 

@@ -1,16 +1,9 @@
 namespace WpdConverter.Core.Conversion;
 
-// CONTRACT STUB — owner: readers (issue 6).
-public static class LatexDocumentConverter
+// CONTRACT STUB — owner: scanning (issues 2 and 3): detection of TeX projects.
+public static partial class LatexDocumentConverter
 {
     public static bool IsTexProjectDirectory(string path) => throw new NotImplementedException();
 
     public static bool IsTexProjectArchive(string path) => throw new NotImplementedException();
-
-    /// <summary>True when pandoc writes the format itself; the others go through LibreOffice from pandoc's DOCX.</summary>
-    public static bool PandocWrites(OutputFormat format) => throw new NotImplementedException();
-
-    /// <summary>Converts a .tex file, a TeX project folder or a TeX project archive with pandoc; null on success.</summary>
-    public static Task<string?> ConvertAsync(string inputPath, string outputPath, OutputFormat format,
-        CancellationToken cancellationToken) => throw new NotImplementedException();
 }
