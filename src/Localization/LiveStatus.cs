@@ -4,7 +4,7 @@ namespace LegacyConverter.App.Localization;
 /// Turns the engine's progress facts into the live status line.
 /// Everything is localized here, in the shell, at the moment of display.
 /// </summary>
-public static class LiveStatus
+public static class ConversionLiveStatus
 {
     public static string Starting(int formatCount)
     {
@@ -31,7 +31,19 @@ public static class LiveStatus
                 Strings.Status_ConvertingFormatPassFormat, lead, index, total);
     }
 
+    // The current format is the one after those the active file has finished, clamped so the
+    // last pass keeps naming the last format.
+    public static string ForCurrentFormat(IReadOnlyList<string> formatNames, int activeFileFormatsCompleted, string fileText)
+    {
+        var count = formatNames.Count;
+        var index = Math.Clamp(activeFileFormatsCompleted, 0, Math.Max(0, count - 1));
+        var name = count == 0 ? "" : formatNames[index];
+        return ForPass(name, activeFileFormatsCompleted + 1, count, fileText);
+    }
+
     public static string ExtractingMetadata() => Strings.Status_ExtractingMetadata;
+
+    public static string PackingArchives() => Strings.Status_PackingArchives;
 
     public static string Completed(int successCount) =>
         string.Format(
