@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Shell;
 using WpdConverter.Core.Conversion;
-using WpdConverter.Core.Helpers;
 using WpdConverter.Core.Licensing;
 using WpdConverter.Core.Models;
 using WpdConverter.Core.Services;
@@ -161,39 +160,39 @@ public partial class MainWindow : Window
         // in step.
         SmartImageFormatCombo.SelectedIndex = settings.SmartImageTarget?.ToLowerInvariant() switch
         {
-            "png" => 1,
-            "webp" => 2,
-            "pdf" => 3,
+            "jpg" => 1,
+            "tiff" => 2,
+            "png" => 3,
             _ => 0
         };
         SmartDocFormatCombo.SelectedIndex = settings.SmartDocumentTarget?.ToLowerInvariant() switch
         {
-            "odt" => 1,
+            "pdf" => 1,
             "rtf" => 2,
             "txt" => 3,
-            "epub" => 4,
+            "markdown" => 4,
             _ => 0
         };
         SmartSheetFormatCombo.SelectedIndex = settings.SmartSpreadsheetTarget?.ToLowerInvariant() switch
         {
-            "xls" => 1,
+            "xlsx" => 1,
             "csv" => 2,
-            "ods" => 3,
+            "tsv" => 3,
             "sqlite" => 4,
             _ => 0
         };
         SmartDatabaseFormatCombo.SelectedIndex = DatabaseTargetIndex(settings.SmartDatabaseTarget);
         SmartVideoFormatCombo.SelectedIndex = settings.SmartVideoTarget?.ToLowerInvariant() switch
         {
-            "webm" => 1,
-            "mkv" => 2,
-            "m4a" => 3,
-            "mp3" => 4,
+            "mp4" => 1,
+            "avi" => 2,
+            "mp3" => 3,
+            "m4a" => 4,
             _ => 0
         };
         SmartAudioFormatCombo.SelectedIndex = settings.SmartAudioTarget?.ToLowerInvariant() switch
         {
-            "mp3" => 1,
+            "m4a" => 1,
             "flac" => 2,
             "wav" => 3,
             "ogg" => 4,
@@ -370,17 +369,17 @@ public partial class MainWindow : Window
 
         SmartDocFormatCombo.SelectedIndex = Settings.Default.SmartDocumentTarget?.ToLowerInvariant() switch
         {
-            "odt" => 1,
+            "pdf" => 1,
             "rtf" => 2,
             "txt" => 3,
-            "epub" => 4,
+            "markdown" => 4,
             _ => 0
         };
         SmartSheetFormatCombo.SelectedIndex = Settings.Default.SmartSpreadsheetTarget?.ToLowerInvariant() switch
         {
-            "xls" => 1,
+            "xlsx" => 1,
             "csv" => 2,
-            "ods" => 3,
+            "tsv" => 3,
             "sqlite" => 4,
             _ => 0
         };
@@ -396,22 +395,22 @@ public partial class MainWindow : Window
         UpdateArchiveOptionsVisibility();
         SmartImageFormatCombo.SelectedIndex = Settings.Default.SmartImageTarget?.ToLowerInvariant() switch
         {
-            "png" => 1,
-            "webp" => 2,
-            "pdf" => 3,
+            "jpg" => 1,
+            "tiff" => 2,
+            "png" => 3,
             _ => 0
         };
         SmartVideoFormatCombo.SelectedIndex = Settings.Default.SmartVideoTarget?.ToLowerInvariant() switch
         {
-            "webm" => 1,
-            "mkv" => 2,
-            "m4a" => 3,
-            "mp3" => 4,
+            "mp4" => 1,
+            "avi" => 2,
+            "mp3" => 3,
+            "m4a" => 4,
             _ => 0
         };
         SmartAudioFormatCombo.SelectedIndex = Settings.Default.SmartAudioTarget?.ToLowerInvariant() switch
         {
-            "mp3" => 1,
+            "m4a" => 1,
             "flac" => 2,
             "wav" => 3,
             "ogg" => 4,

@@ -11,16 +11,10 @@ using System.Windows.Documents;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using PmdConverter.Preview.Controls;
 using WpdConverter.Core.Conversion;
-using WpdConverter.Core.Display;
 using WpdConverter.Core.Licensing;
-using WpdConverter.Core.Media.Image;
 using WpdConverter.Core.Metadata;
 using WpdConverter.Core.Services;
-using WpdConverter.Core.Updates;
-using WpdConverter.Core.Format;
-using WpdConverter.Core.Purchasing;
 using PmdConverter.Purchasing;
 using LegacyConverter.App.Localization;
 
@@ -185,7 +179,7 @@ public partial class MainWindow : Window
         ProgressPanel.Visibility = Visibility.Visible;
         _latestChartSnapshot = null;
         ProgressCharts.Reset();
-        ApplyProgressChartsExpanded(expanded: true, showFileInfo: false);
+        ApplyProgressChartsExpanded(expanded: true, persist: false);
         FooterAuxiliaryPanel.Visibility = Visibility.Collapsed;
         StatusText.Text = ConversionLiveStatus.Starting(formats.Count);
         SetConversionFooter(running: true);

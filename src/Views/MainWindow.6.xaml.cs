@@ -7,13 +7,11 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using LegacyConverter.App;
 using LegacyConverter.App.Localization;
-using LegacyConverter.App.ViewModels;
 using Microsoft.Win32;
 using PmdConverter.Preview;
 using PmdConverter.Preview.Localization;
 using WpdConverter.Core.Conversion;
 using WpdConverter.Core.Services;
-using WpdConverter.Core.Interop;
 
 namespace LegacyConverter.App.Views;
 
@@ -222,7 +220,7 @@ public partial class MainWindow : Window
     {
         return format switch
         {
-            OutputFormat.Modern => "modern equivalent",
+            OutputFormat.Auto => "modern equivalent",
             OutputFormat.Docx => "DOCX",
             OutputFormat.Pdf => "PDF",
             OutputFormat.Rtf => "RTF",
@@ -563,7 +561,7 @@ public partial class MainWindow : Window
 
     private void OpenHistory_Click(object sender, RoutedEventArgs e)
     {
-        var window = new HistoryWindow { Owner = this };
+        var window = new SessionHistoryWindow { Owner = this };
         window.ShowDialog();
     }
 

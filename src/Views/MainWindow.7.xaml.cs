@@ -489,7 +489,7 @@ namespace LegacyConverter.App.Views
                         }
                     }
                     foreach (var target in universalTargets)
-                        OutputPlanUniversalList.Children.Add(CreatePlanLine(target, inUniversalGroup: true));
+                        OutputPlanUniversalList.Children.Add(CreatePlanLine(target, muted: true));
                 }
             }
             finally

@@ -13,13 +13,6 @@ namespace LegacyConverter.App.Views;
 /// </summary>
 public partial class MainWindow : Window
 {
-    private enum LayoutKind
-    {
-        Stacked,
-        Columns,
-        Split,
-    }
-
     private static void ApplyChipHighlight(Button? button, bool active, Brush? accent, Brush? muted)
     {
         if (button == null)

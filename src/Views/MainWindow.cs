@@ -302,9 +302,9 @@ public partial class MainWindow
         {
             OutputFormat.Auto => true,
             OutputFormat.Pdf => family != OutputFamily.Video && family != OutputFamily.Audio && family != OutputFamily.Database,
-            OutputFormat.PlainText =>
+            OutputFormat.Txt =>
                 family != OutputFamily.Image && family != OutputFamily.Video && family != OutputFamily.Audio && family != OutputFamily.Database,
-            OutputFormat.Spreadsheet => family == OutputFamily.Document || family == OutputFamily.Spreadsheet,
+            OutputFormat.Xlsx => family == OutputFamily.Document || family == OutputFamily.Spreadsheet,
             OutputFormat.Docx => family == OutputFamily.Document,
             OutputFormat.Mp4 or OutputFormat.WebM or OutputFormat.Mkv or OutputFormat.Avi
                 or OutputFormat.Mov or OutputFormat.Mp3 or OutputFormat.Wav or OutputFormat.Flac =>

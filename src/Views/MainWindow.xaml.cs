@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.IO;
 using LegacyConverter.App.Localization;
-using LegacyConverter.App.Paywall;
 using LegacyConverter.App.Services;
 using WpdConverter.Core.Conversion;
 using WpdConverter.Core.Services;
@@ -409,7 +408,7 @@ public partial class MainWindow : Window
         if (!string.IsNullOrEmpty(StartupPath) && initialized)
         {
             if (Directory.Exists(StartupPath))
-                _ = ScanDirectory(StartupPath);
+                ScanDirectory(StartupPath);
             else if (File.Exists(StartupPath))
                 await LoadSingleFile(StartupPath);
         }

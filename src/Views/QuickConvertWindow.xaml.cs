@@ -2,12 +2,10 @@ using LegacyConverter.App.Localization;
 using System.IO;
 using System.Windows;
 using Microsoft.Win32;
-using WpdConverter.App;
 using WpdConverter.Core.Conversion;
-using WpdConverter.Core.Document;
 using WpdConverter.Core.Licensing;
 using WpdConverter.Core.Services;
-using Settings = WpdConverter.App.Settings;
+using Settings = LegacyConverter.App.Properties.Settings;
 
 namespace LegacyConverter.App.Views;
 

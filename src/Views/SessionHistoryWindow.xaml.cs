@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using LegacyConverter.App.Models;
 
 namespace LegacyConverter.App.Views;
 
