@@ -74,7 +74,7 @@ internal static class LibraryTextExtractor
         }
     }
 
-    private static readonly Regex HtmlDropBlocks = new(@"<(script|style|head)\b[^>]*>.*?</\1\s*>|<!--.*?-->",
+    private static readonly Regex HtmlDropBlocks = new(@"<(script|style)\b[^>]*>.*?</\1\s*>|<!--.*?-->",
         RegexOptions.IgnoreCase | RegexOptions.Singleline | RegexOptions.Compiled);
     private static readonly Regex HtmlBreakTags = new(@"<(br|/p|/div|/h[1-6]|/li|/tr|/td|/th)\b[^>]*>",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
