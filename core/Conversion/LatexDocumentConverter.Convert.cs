@@ -1,12 +1,91 @@
+using SharpCompress.Archives;
+using SharpCompress.Common;
+
 namespace WpdConverter.Core.Conversion;
 
-// CONTRACT STUB — owner: readers (issue 6): conversion with pandoc.
+/// <summary>LaTeX conversion with pandoc: a .tex file, a TeX project folder or a TeX project archive.</summary>
 public static partial class LatexDocumentConverter
 {
     /// <summary>True when pandoc writes the format itself; the others go through LibreOffice from pandoc's DOCX.</summary>
-    public static bool PandocWrites(OutputFormat format) => throw new NotImplementedException();
+    public static bool PandocWrites(OutputFormat format) => PandocWriter(format) != null;
+
+    private static string? PandocWriter(OutputFormat format) => format switch
+    {
+        OutputFormat.Txt => "plain",
+        OutputFormat.Docx => "docx",
+        OutputFormat.Html => "html",
+        OutputFormat.Markdown => "markdown",
+        OutputFormat.Odt => "odt",
+        OutputFormat.Rtf => "rtf",
+        OutputFormat.Epub => "epub",
+        _ => null,
+    };
 
     /// <summary>Converts a .tex file, a TeX project folder or a TeX project archive with pandoc; null on success.</summary>
-    public static Task<string?> ConvertAsync(string inputPath, string outputPath, OutputFormat format,
-        CancellationToken cancellationToken) => throw new NotImplementedException();
+    public static async Task<string?> ConvertAsync(string inputPath, string outputPath, OutputFormat format,
+        CancellationToken cancellationToken)
+    {
+        var writer = PandocWriter(format);
+        if (writer == null)
+            return "pandoc does not write " + format + ".";
+        var pandoc = HostLocator.Find("pandoc", "Pandoc");
+        if (pandoc == null)
+            return "pandoc was not found. Install pandoc to convert LaTeX documents.";
+
+        string? extracted = null;
+        try
+        {
+            string? main;
+            if (Directory.Exists(inputPath))
+            {
+                main = FindMainFile(inputPath);
+            }
+            else if (FormatRegistry.GetEngine(inputPath) == ConversionEngine.Latex)
+            {
+                main = inputPath;
+            }
+            else
+            {
+                extracted = Path.Combine(Path.GetTempPath(), "lc-tex-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(extracted);
+                ArchiveFactory.WriteToDirectory(inputPath, extracted,
+                    new ExtractionOptions { ExtractFullPath = true, Overwrite = true });
+                main = FindMainFile(extracted);
+            }
+            if (main == null)
+                return "No main .tex file (one with \\documentclass) was found in " + Path.GetFileName(inputPath) + ".";
+
+            // \input and \include are resolved against the working folder, so pandoc runs beside the main file.
+            var result = await ProcessRunner.RunAsync(pandoc,
+                ["-f", "latex", "-t", writer, "-s", "-o", Path.GetFullPath(outputPath), Path.GetFileName(main)],
+                TimeSpan.FromMinutes(10), cancellationToken, Path.GetDirectoryName(Path.GetFullPath(main)))
+                .ConfigureAwait(false);
+            if (result.TimedOut)
+                return "pandoc timed out converting " + Path.GetFileName(inputPath) + ".";
+            if (result.ExitCode != 0 || !File.Exists(outputPath))
+                return "pandoc could not convert " + Path.GetFileName(inputPath) + ": "
+                    + (result.StdErr.Trim() is { Length: > 0 } err ? err : "exit code " + result.ExitCode);
+            return null;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException
+                                       or ArchiveException)
+        {
+            return "Could not read " + Path.GetFileName(inputPath) + ": " + e.Message;
+        }
+        finally
+        {
+            if (extracted != null)
+                try { Directory.Delete(extracted, true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>The project's main file: a .tex with \documentclass, nearest the top, main.tex first.</summary>
+    private static string? FindMainFile(string folder) =>
+        Directory.EnumerateFiles(folder, "*.*", SearchOption.AllDirectories)
+            .Where(f => FormatRegistry.GetEngine(f) == ConversionEngine.Latex && !Path.GetFileName(f).StartsWith('.'))
+            .Where(f => File.ReadLines(f).Take(200).Any(l => l.TrimStart().StartsWith(@"\documentclass", StringComparison.Ordinal)))
+            .OrderBy(f => Path.GetRelativePath(folder, f).Count(c => c == Path.DirectorySeparatorChar))
+            .ThenBy(f => Path.GetFileNameWithoutExtension(f).Equals("main", StringComparison.OrdinalIgnoreCase) ? 0 : 1)
+            .ThenBy(f => f, StringComparer.Ordinal)
+            .FirstOrDefault();
 }
