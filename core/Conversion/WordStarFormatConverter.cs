@@ -84,7 +84,7 @@ public static class WordStarFormatConverter
             byte c = b[i];
             if (c == EndOfFile)
                 break;
-            if (c == Sequence && i + 2 < b.Length)
+            if (c == Sequence && i + 2 < b.Length && i + 2 + (b[i + 1] | b[i + 2] << 8) < b.Length)
             {
                 // Embedded sequence (header, fonts, notes): 1D, 16-bit length, that many bytes.
                 i += 2 + (b[i + 1] | b[i + 2] << 8);
