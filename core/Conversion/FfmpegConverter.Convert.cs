@@ -34,6 +34,12 @@ public static partial class FfmpegConverter
                 ? $"ffmpeg timed out converting {Path.GetFileName(inputPath)}."
                 : $"ffmpeg could not convert {Path.GetFileName(inputPath)}: {StderrTail(result.StdErr)}";
         }
+        catch (OperationCanceledException)
+        {
+            // A cancelled run leaves no half-written file beside the source.
+            TryDeleteOutput(outputPath);
+            throw;
+        }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or IOException or InvalidOperationException)
         {
             return $"ffmpeg could not be started: {ex.Message}";
