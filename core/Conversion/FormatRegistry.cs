@@ -85,6 +85,9 @@ public static class FormatRegistry
         var ext = Path.GetExtension(path);
         if (Table.TryGetValue(ext, out var entry))
             return entry;
+        // TeX project folders and archives are single LaTeX documents.
+        if (LatexDocumentConverter.IsTexProjectDirectory(path) || LatexDocumentConverter.IsTexProjectArchive(path))
+            return Table[".tex"];
         // Inputs without a known extension are placed by their content.
         return DetectBySignature(path);
     }

@@ -32,7 +32,8 @@ public sealed class ProductProfile
     }
 
     public bool HasInputExtension(string path) =>
-        FormatRegistry.IsKnownExtension(path) && (File.Exists(path) || IWorkFormats.IsPackageDirectory(path));
+        (FormatRegistry.IsKnownExtension(path) && (File.Exists(path) || IWorkFormats.IsPackageDirectory(path)))
+        || LatexDocumentConverter.IsTexProjectDirectory(path) || LatexDocumentConverter.IsTexProjectArchive(path);
 
     /// <summary>WordPerfect's FF 57 50 43 header.</summary>
     public bool MatchesSignature(string path)
