@@ -30,3 +30,36 @@ public class SessionViewModel
     public Visibility HasLog => !string.IsNullOrEmpty(LogFilePath) && System.IO.File.Exists(LogFilePath) 
         ? Visibility.Visible : Visibility.Collapsed;
 }
+
+/// <summary>Past sessions of the main window, Quick Convert and Watch Folder, newest first.</summary>
+public partial class SessionHistoryWindow : Window
+{
+    public SessionHistoryWindow()
+    {
+        InitializeComponent();
+        App.HookTitleBarTheme(this);
+        Loaded += async (_, _) =>
+        {
+            var sessions = await WpdConverter.Core.Services.ConversionHistory.LoadSessionsAsync(App.Product);
+            var rows = sessions.OrderByDescending(s => s.Date).Select(s => new SessionViewModel
+            {
+                DateDisplay = s.Date.ToString("d"),
+                TimeDisplay = s.Date.ToString("t"),
+                FormatsDisplay = string.Join(", ", s.Formats.Select(f => f.ToUpperInvariant())),
+                SizeDisplay = $"{WpdConverter.Core.Conversion.WpdFileInfo.FormatSize(s.TotalInputBytes)} → {WpdConverter.Core.Conversion.WpdFileInfo.FormatSize(s.TotalOutputBytes)}",
+                SuccessCount = s.SuccessCount,
+                FailedCount = s.FailedCount,
+                SkippedCount = s.SkippedCount,
+                LogFilePath = s.LogFilePath,
+            }).ToList();
+            SessionList.ItemsSource = rows;
+            EmptyText.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        };
+    }
+
+    private void OpenLog_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is FrameworkElement { Tag: string path } && System.IO.File.Exists(path))
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+    }
+}
