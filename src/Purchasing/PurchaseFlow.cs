@@ -27,13 +27,22 @@ public static class PurchaseFlow
         hasStandardEntitlement ? $"Add Plus — {PlusAddonPrice}" : $"Get Standard + Plus — {PlusBundlePrice}";
 
     /// <summary>
-    /// Fetches the remote prices, then labels the buy button with its price. A store build would
+    /// Labels the buy button with the built-in price at once, and refreshes the banner's buttons
+    /// once the remote prices arrive, so startup never waits for the site. A store build would
     /// persist the Store's licence key here when persistStoreKey is set; the Store stand-in holds none.
     /// </summary>
-    public static async Task ApplyPurchaseUiAsync(Button buyLicenseButton, Button enterLicenseKeyButton, bool persistStoreKey)
+    public static Task ApplyPurchaseUiAsync(Button buyLicenseButton, Button enterLicenseKeyButton, bool persistStoreKey)
+    {
+        buyLicenseButton.Content = UpgradeButtonTextWithPrice;
+        _ = RelabelWhenFetchedAsync(buyLicenseButton);
+        return Task.CompletedTask;
+    }
+
+    private static async Task RelabelWhenFetchedAsync(Button buyLicenseButton)
     {
         await PurchaseBootstrap.EnsureFetchedAsync();
-        buyLicenseButton.Content = UpgradeButtonTextWithPrice;
+        if (PurchaseBootstrap.Options != null && Window.GetWindow(buyLicenseButton) is LegacyConverter.App.Views.MainWindow main)
+            main.UpdateTrialBanner();
     }
 
     public static async Task StartUpgradeAsync(Window owner, Func<Window, Task<bool>> runStorePurchaseAsync)

@@ -80,7 +80,6 @@ public partial class PreviewDialog : Window
                 var bitmap = new BitmapImage();
                 bitmap.BeginInit();
                 bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                bitmap.DecodePixelWidth = 1600;
                 bitmap.UriSource = new Uri(content.ImagePath);
                 bitmap.EndInit();
                 PreviewImage.Source = bitmap;
