@@ -31,7 +31,7 @@ public class SessionViewModel
         ? Visibility.Visible : Visibility.Collapsed;
 }
 
-/// <summary>Past sessions of the main window, Quick Convert and Watch Folder, newest first.</summary>
+/// <summary>Past sessions of the main window, Quick Convert and Watch Folder, newest first (the loader's order).</summary>
 public partial class SessionHistoryWindow : Window
 {
     public SessionHistoryWindow()
@@ -41,11 +41,11 @@ public partial class SessionHistoryWindow : Window
         Loaded += async (_, _) =>
         {
             var sessions = await WpdConverter.Core.Services.ConversionHistory.LoadSessionsAsync(App.Product);
-            var rows = sessions.OrderByDescending(s => s.Date).Select(s => new SessionViewModel
+            var rows = sessions.Select(s => new SessionViewModel
             {
                 DateDisplay = s.Date.ToString("d"),
                 TimeDisplay = s.Date.ToString("t"),
-                FormatsDisplay = string.Join(", ", s.Formats.Select(f => f.ToUpperInvariant())),
+                FormatsDisplay = string.Join(", ", (s.Formats ?? new List<string>()).Select(f => f.ToUpperInvariant())),
                 SizeDisplay = $"{WpdConverter.Core.Conversion.WpdFileInfo.FormatSize(s.TotalInputBytes)} → {WpdConverter.Core.Conversion.WpdFileInfo.FormatSize(s.TotalOutputBytes)}",
                 SuccessCount = s.SuccessCount,
                 FailedCount = s.FailedCount,
