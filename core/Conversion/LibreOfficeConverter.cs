@@ -62,7 +62,7 @@ public static class LibreOfficeConverter
                 {
                     // Sheet option -1 writes every sheet as "<stem>-<sheet>.csv".
                     var (_, error) = await RunAsync(soffice, inputPath,
-                        "csv:Text - txt - csv (StarCalc):44,34,76,1,,0,false,true,false,false,false,-1", work, inputFilter,
+                        "csv:Text - txt - csv (StarCalc):44,34,76,1,,0,false,true,true,false,false,-1", work, inputFilter,
                         cancellationToken);
                     if (error != null)
                         return error;
@@ -107,8 +107,8 @@ public static class LibreOfficeConverter
         OutputFormat.Epub => "epub",
         OutputFormat.Xlsx => "xlsx:Calc MS Excel 2007 XML",
         OutputFormat.Xls => "xls:MS Excel 97",
-        OutputFormat.Csv => "csv:Text - txt - csv (StarCalc):44,34,76,1",
-        OutputFormat.Tsv => "tsv:Text - txt - csv (StarCalc):9,34,76,1",
+        OutputFormat.Csv => "csv:Text - txt - csv (StarCalc):44,34,76,1,,0,false,true,true",
+        OutputFormat.Tsv => "tsv:Text - txt - csv (StarCalc):9,34,76,1,,0,false,true,true",
         OutputFormat.Pptx => "pptx:Impress MS PowerPoint 2007 XML",
         _ => null,
     };

@@ -1,0 +1,257 @@
+using System.IO.Compression;
+using System.Text;
+using Microsoft.Data.Sqlite;
+using WpdConverter.Core.Conversion;
+using WpdConverter.Core.Services;
+
+namespace LegacyConverter.Tests;
+
+public class ConversionServiceTests
+{
+    private static readonly ProductProfile Product = ProductProfile.LegacyConverter;
+
+    [Fact]
+    public async Task WordPerfectConvertsToFourFormatsNextToSourceWithOneMergedProgress()
+    {
+        var dir = TestEnvironment.NewTempDir();
+        var wpd = WriteWordPerfect(Path.Combine(dir, "memo.wpd"), "Quarterly budget memo");
+        var service = new ConversionService(Product) { LibraryIndexPreferredRoot = dir };
+        var ready = new List<(string Path, string? Root)>();
+        service.OnConvertedOutputReady = (path, root) => { lock (ready) ready.Add((path, root)); };
+        var reports = new List<ParallelConversionProgress>();
+
+        var result = await service.ConvertParallelAsync([Info(wpd, dir)],
+            [OutputFormat.Pdf, OutputFormat.Docx, OutputFormat.Html, OutputFormat.Markdown], OutputMode.InPlaceAlongside,
+            null, dir, true, ConflictResolution.AutoRename, new SyncProgress(reports), CancellationToken.None, null, false);
+
+        Assert.Equal(4, result.SuccessCount);
+        Assert.Contains("Quarterly budget memo", await PdfText(Path.Combine(dir, "memo.pdf")));
+        Assert.Contains("Quarterly budget memo", ZipEntryText(Path.Combine(dir, "memo.docx"), "word/document.xml"));
+        // LibreOffice's HTML wraps long lines.
+        Assert.Contains("Quarterly budget memo", OneLine(File.ReadAllText(Path.Combine(dir, "memo.html"))));
+        Assert.Contains("Quarterly budget memo", OneLine(File.ReadAllText(Path.Combine(dir, "memo.md"))));
+        Assert.Equal(4, ready.Count);
+        Assert.All(ready, r => Assert.Equal(dir, r.Root));
+        Assert.Contains(wpd, File.ReadAllText(ConversionService.GetLogFilePath(Product)));
+
+        // Four passes run 0-100% once: never backwards, 100 only at the very end, and the source is
+        // named completed once (in the last pass), by an activity naming the file and format.
+        var percents = reports.Select(r => r.PercentComplete).ToList();
+        Assert.Equal(percents.Order(), percents);
+        Assert.Equal(100, percents[^1]);
+        Assert.Single(percents, p => p == 100);
+        Assert.Single(reports, r => r.LastCompletedSourcePath == wpd);
+        Assert.Equal(4, reports[^1].Charts!.SuccessJobs);
+        Assert.Contains(reports, r => r.ActivityMessage == "Converting memo.wpd to MD");
+    }
+
+    [Fact]
+    public async Task SpreadsheetConvertsToXlsxCsvAndSqliteWithTheSheetRows()
+    {
+        var dir = TestEnvironment.NewTempDir();
+        var csv = Path.Combine(dir, "stock.csv");
+        File.WriteAllText(csv, "Item,Qty\nApple,3\n\"Pear, green\",5\n");
+        var xls = await LibreOfficeWrites(csv, "xls");
+        File.Delete(csv);
+        var service = new ConversionService(Product);
+
+        var result = await service.ConvertParallelAsync([Info(xls, dir)],
+            [OutputFormat.Xlsx, OutputFormat.Csv, OutputFormat.Sqlite], OutputMode.InPlaceAlongside,
+            null, dir, true, ConflictResolution.AutoRename, null, CancellationToken.None, null, false);
+
+        Assert.Equal(3, result.SuccessCount);
+        Assert.Contains("Pear, green", ZipEntryText(Path.Combine(dir, "stock.xlsx"), "xl/sharedStrings.xml"));
+        Assert.Equal("Item,Qty\nApple,3\n\"Pear, green\",5", File.ReadAllText(Path.Combine(dir, "stock.csv")).Trim().Replace("\r\n", "\n"));
+        using var db = new SqliteConnection($"Data Source={Path.Combine(dir, "stock.sqlite")};Pooling=False");
+        db.Open();
+        using var cmd = db.CreateCommand();
+        cmd.CommandText = "SELECT Item || '=' || Qty FROM stock ORDER BY Item";
+        using var reader = cmd.ExecuteReader();
+        var rows = new List<string>();
+        while (reader.Read())
+            rows.Add(reader.GetString(0));
+        Assert.Equal(["Apple=3", "Pear, green=5"], rows);
+    }
+
+    [Fact]
+    public async Task SmartConvertsDocToDocxAndSkipsADocx()
+    {
+        var dir = TestEnvironment.NewTempDir();
+        var txt = Path.Combine(dir, "letter.txt");
+        File.WriteAllText(txt, "Dear committee");
+        var doc = await LibreOfficeWrites(txt, "doc");
+        File.Delete(txt);
+        var docx = Path.Combine(dir, "ready.docx");
+        File.WriteAllBytes(docx, [0x50, 0x4B, 0x05, 0x06, .. new byte[18]]);
+        var service = new ConversionService(Product) { SmartDocumentTarget = OutputFormat.Docx };
+
+        var result = await service.ConvertParallelAsync([Info(doc, dir), Info(docx, dir)], OutputFormat.Smart,
+            OutputMode.InPlaceAlongside, rootPath: dir);
+
+        Assert.Equal(doc, Assert.Single(result.SuccessfulFiles).SourceFile.FullPath);
+        Assert.Contains("Dear committee", ZipEntryText(Path.Combine(dir, "letter.docx"), "word/document.xml"));
+        var skipped = Assert.Single(result.SkippedFiles);
+        Assert.Equal(docx, skipped.File.FullPath);
+        Assert.Equal("Word document", skipped.DetectedFormatLabel);
+    }
+
+    [Fact]
+    public async Task OutputPlacementFollowsModeStructureAndConflictRule()
+    {
+        var src = TestEnvironment.NewTempDir();
+        var top = WriteWordPerfect(Path.Combine(src, "a.wpd"), "Top level");
+        var nested = WriteWordPerfect(Path.Combine(src, "sub", "a.wpd"), "Nested level");
+        var service = new ConversionService(Product);
+
+        // MirrorStructure with folder structure kept.
+        var mirror = TestEnvironment.NewTempDir();
+        await service.ConvertParallelAsync([Info(nested, src)], [OutputFormat.Pdf], OutputMode.MirrorStructure,
+            mirror, src, true, ConflictResolution.AutoRename, null, CancellationToken.None, null, false);
+        Assert.True(File.Exists(Path.Combine(mirror, "sub", "a.pdf")));
+
+        // Flat: the second "a" is renamed, and a rerun with Skip converts nothing.
+        var flat = TestEnvironment.NewTempDir();
+        var renamed = await service.ConvertParallelAsync([Info(top, src), Info(nested, src)], [OutputFormat.Pdf],
+            OutputMode.MirrorStructure, flat, src, false, ConflictResolution.AutoRename, null, CancellationToken.None, null, false);
+        Assert.Equal(2, renamed.SuccessCount);
+        Assert.Equal(["a (2).pdf", "a.pdf"], Directory.GetFiles(flat).Select(Path.GetFileName).Order());
+        var skipped = await service.ConvertParallelAsync([Info(top, src)], [OutputFormat.Pdf],
+            OutputMode.MirrorStructure, flat, src, false, ConflictResolution.Skip, null, CancellationToken.None, null, false);
+        Assert.Equal(1, skipped.SkippedCount);
+        Assert.Equal(2, Directory.GetFiles(flat).Length);
+
+        // InPlaceReplace removes the original once its output exists.
+        var replaced = await service.ConvertParallelAsync([Info(nested, src)], [OutputFormat.Pdf],
+            OutputMode.InPlaceReplace, null, src, true, ConflictResolution.AutoRename, null, CancellationToken.None, null, false);
+        Assert.Equal(1, replaced.SuccessCount);
+        Assert.False(File.Exists(nested));
+        Assert.Contains("Nested level", await PdfText(Path.Combine(src, "sub", "a.pdf")));
+    }
+
+    [Fact]
+    public async Task ArchiveEntriesGoToAConvertedFolderOrAConvertedZip()
+    {
+        var dir = TestEnvironment.NewTempDir();
+        var zip = Path.Combine(dir, "docs.zip");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+        {
+            var staging = TestEnvironment.NewTempDir();
+            archive.CreateEntryFromFile(WriteWordPerfect(Path.Combine(staging, "one.wpd"), "First entry"), "one.wpd");
+            archive.CreateEntryFromFile(WriteWordPerfect(Path.Combine(staging, "two.wpd"), "Second entry"), "old/two.wpd");
+        }
+
+        foreach (var asZip in new[] { true, false })
+        {
+            // Entries as the scanner hands them over: extracted to a temp folder, pointing at their archive.
+            var extract = TestEnvironment.NewTempDir();
+            ZipFile.ExtractToDirectory(zip, extract);
+            var entries = new[] { "one.wpd", "old/two.wpd" }.Select(e => new WpdFileInfo
+            {
+                FullPath = Path.Combine(extract, e), FileName = Path.GetFileName(e), IsSelected = true,
+                IsFromArchive = true, SourceArchivePath = zip, ArchiveEntryPath = e,
+            }).ToList();
+            var service = new ConversionService(Product) { LookInsideArchives = true, ArchiveOutputAsZip = asZip };
+            service.ApplyArchiveOutputPlan(OutputMode.InPlaceAlongside);
+
+            var result = await service.ConvertParallelAsync(entries, [OutputFormat.Pdf], OutputMode.InPlaceAlongside,
+                null, dir, true, ConflictResolution.AutoRename, null, CancellationToken.None, null, false);
+            var packed = await service.FinalizeArchivesAsync();
+
+            Assert.Equal(2, result.SuccessCount);
+            var folder = Path.Combine(dir, "docs (converted)");
+            if (asZip)
+            {
+                Assert.Equal(Path.Combine(dir, "docs-converted.zip"), Assert.Single(packed));
+                using var output = ZipFile.OpenRead(packed[0]);
+                Assert.Equal(["old/two.pdf", "one.pdf"], output.Entries.Select(e => e.FullName.Replace('\\', '/')).Order());
+                Assert.False(Directory.Exists(folder));
+            }
+            else
+            {
+                Assert.Empty(packed);
+                Assert.True(File.Exists(Path.Combine(folder, "one.pdf")));
+                Assert.Contains("Second entry", await PdfText(Path.Combine(folder, "old", "two.pdf")));
+            }
+        }
+    }
+
+    /// <summary>A minimal WordPerfect 5.1 document: the 16-byte prefix, then the text.</summary>
+    internal static string WriteWordPerfect(string path, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        byte[] header = [0xFF, (byte)'W', (byte)'P', (byte)'C', 16, 0, 0, 0, 1, 10, 0, 1, 0, 0, 0, 0];
+        File.WriteAllBytes(path, [.. header, .. Encoding.ASCII.GetBytes(text), 0x0A]);
+        return path;
+    }
+
+    internal static WpdFileInfo Info(string path, string root) => new()
+    {
+        FullPath = path,
+        FileName = Path.GetFileName(path),
+        Directory = Path.GetDirectoryName(path)!,
+        RelativePath = Path.GetRelativePath(root, path),
+        FileSize = new FileInfo(path).Length,
+        IsSelected = true,
+    };
+
+    /// <summary>An input written by LibreOffice itself (e.g. a .doc from text), beside the source.</summary>
+    private static async Task<string> LibreOfficeWrites(string source, string extension)
+    {
+        var profile = TestEnvironment.NewTempDir();
+        var dir = Path.GetDirectoryName(source)!;
+        await ProcessRunner.RunAsync(LibreOfficeConverter.FindSoffice()!,
+            ["-env:UserInstallation=" + new Uri(profile + "/").AbsoluteUri, "--headless", "--convert-to", extension, "--outdir", dir, source],
+            TimeSpan.FromMinutes(5));
+        var output = Path.ChangeExtension(source, extension);
+        Assert.True(File.Exists(output), "LibreOffice did not write " + output);
+        return output;
+    }
+
+    private static async Task<string> PdfText(string pdf)
+    {
+        var run = await ProcessRunner.RunAsync("mutool", ["draw", "-F", "txt", "-o", "-", pdf], TimeSpan.FromMinutes(1));
+        return run.StdOut;
+    }
+
+    private static string OneLine(string text) => System.Text.RegularExpressions.Regex.Replace(text, @"\s+", " ");
+
+    private static string ZipEntryText(string zip, string entry)
+    {
+        using var archive = ZipFile.OpenRead(zip);
+        using var reader = new StreamReader(archive.GetEntry(entry)!.Open());
+        return reader.ReadToEnd();
+    }
+
+    /// <summary>Records reports in order, on the reporting thread (Progress&lt;T&gt; would post them later).</summary>
+    private sealed class SyncProgress(List<ParallelConversionProgress> reports) : IProgress<ParallelConversionProgress>
+    {
+        public void Report(ParallelConversionProgress value)
+        {
+            lock (reports) reports.Add(value);
+        }
+    }
+}
+
+[CollectionDefinition(nameof(HostSearchCollection), DisableParallelization = true)]
+public class HostSearchCollection;
+
+/// <summary>Changes the host search path, so it runs alone.</summary>
+[Collection(nameof(HostSearchCollection))]
+public class ConversionServiceHostTests
+{
+    [Fact]
+    public async Task InitializeIsFalseWhenLibreOfficeCannotBeFound()
+    {
+        var previous = HostLocator.PathOverride;
+        HostLocator.PathOverride = TestEnvironment.NewTempDir();
+        try
+        {
+            Assert.False(await new ConversionService(ProductProfile.LegacyConverter).InitializeAsync());
+        }
+        finally
+        {
+            HostLocator.PathOverride = previous;
+        }
+        Assert.True(await new ConversionService(ProductProfile.LegacyConverter).InitializeAsync());
+    }
+}
