@@ -39,6 +39,29 @@ public static class LibreOfficeConverter
     internal static async Task<string?> ConvertAsync(string inputPath, string outputPath, OutputFormat format,
         string? inputFilter, CancellationToken cancellationToken)
     {
+        var error = await ConvertOnceAsync(inputPath, outputPath, format, inputFilter, cancellationToken);
+        if (error == null || !error.Contains("no export filter", StringComparison.OrdinalIgnoreCase)
+            || format is not (OutputFormat.Xlsx or OutputFormat.Xls or OutputFormat.Csv or OutputFormat.Tsv or OutputFormat.Sqlite))
+            return error;
+
+        // A text document has no sheet export: its HTML is opened in Calc, which turns its tables into sheets.
+        var bridge = Path.Combine(Path.GetTempPath(), "lc-lo-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(bridge);
+        try
+        {
+            var html = Path.Combine(bridge, Path.GetFileNameWithoutExtension(LoInputName(inputPath)) + ".html");
+            return await ConvertOnceAsync(inputPath, html, OutputFormat.Html, inputFilter, cancellationToken)
+                ?? await ConvertOnceAsync(html, outputPath, format, "calc_HTML_WebQuery", cancellationToken);
+        }
+        finally
+        {
+            try { Directory.Delete(bridge, recursive: true); } catch (Exception) { }
+        }
+    }
+
+    private static async Task<string?> ConvertOnceAsync(string inputPath, string outputPath, OutputFormat format,
+        string? inputFilter, CancellationToken cancellationToken)
+    {
         var soffice = FindSoffice();
         if (soffice == null)
             return "LibreOffice (soffice) was not found.";

@@ -175,6 +175,27 @@ public class ConversionServiceTests
         }
     }
 
+    [Fact]
+    public async Task CancellationStopsNewFilesAndKeepsFinishedOutputs()
+    {
+        var dir = TestEnvironment.NewTempDir();
+        var files = Enumerable.Range(1, 6)
+            .Select(i => Info(WriteWordPerfect(Path.Combine(dir, $"f{i}.wpd"), "Text of file " + i), dir)).ToList();
+        using var cts = new CancellationTokenSource();
+        var progress = new SyncProgress([], p =>
+        {
+            if (p.LastCompletedSourcePath != null)
+                _ = cts.CancelAsync();
+        });
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new ConversionService(Product).ConvertParallelAsync(
+            files, OutputFormat.Txt, OutputMode.InPlaceAlongside, rootPath: dir, progress: progress, cancellationToken: cts.Token));
+
+        var outputs = Directory.GetFiles(dir, "*.txt");
+        Assert.InRange(outputs.Length, 1, 5);
+        Assert.All(outputs, o => Assert.Contains("Text of file", File.ReadAllText(o)));
+    }
+
     /// <summary>A minimal WordPerfect 5.1 document: the 16-byte prefix, then the text.</summary>
     internal static string WriteWordPerfect(string path, string text)
     {
@@ -223,11 +244,13 @@ public class ConversionServiceTests
     }
 
     /// <summary>Records reports in order, on the reporting thread (Progress&lt;T&gt; would post them later).</summary>
-    private sealed class SyncProgress(List<ParallelConversionProgress> reports) : IProgress<ParallelConversionProgress>
+    private sealed class SyncProgress(List<ParallelConversionProgress> reports, Action<ParallelConversionProgress>? onReport = null)
+        : IProgress<ParallelConversionProgress>
     {
         public void Report(ParallelConversionProgress value)
         {
             lock (reports) reports.Add(value);
+            onReport?.Invoke(value);
         }
     }
 }
