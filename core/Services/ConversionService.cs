@@ -395,12 +395,7 @@ public class ConversionService
         var dir = OutputDirectoryFor(file, options);
         Directory.CreateDirectory(dir);
         var source = file.FullPath.TrimEnd('/', '\\');
-        var stem = string.IsNullOrWhiteSpace(options.Pattern) || options.Pattern == "{name}"
-            ? Path.GetFileNameWithoutExtension(source)
-            : FilenamePattern.Apply(options.Pattern, source, target);
-        stem = string.Concat(stem.Select(c => Path.GetInvalidFileNameChars().Contains(c) ? '_' : c)).Trim();
-        if (stem.Length == 0)
-            stem = Path.GetFileNameWithoutExtension(source);
+        var stem = FilenamePattern.Apply(options.Pattern, source, target);
         var ext = target.GetExtension();
 
         lock (run.Reserved)

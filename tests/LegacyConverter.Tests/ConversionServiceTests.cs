@@ -142,14 +142,9 @@ public class ConversionServiceTests
 
         foreach (var asZip in new[] { true, false })
         {
-            // Entries as the scanner hands them over: extracted to a temp folder, pointing at their archive.
-            var extract = TestEnvironment.NewTempDir();
-            ZipFile.ExtractToDirectory(zip, extract);
-            var entries = new[] { "one.wpd", "old/two.wpd" }.Select(e => new WpdFileInfo
-            {
-                FullPath = Path.Combine(extract, e), FileName = Path.GetFileName(e), IsSelected = true,
-                IsFromArchive = true, SourceArchivePath = zip, ArchiveEntryPath = e,
-            }).ToList();
+            // Entries as the main window hands them over: extracted by the scanner, pointing at their archive.
+            var scanner = new DirectoryScanner(Product);
+            var entries = scanner.GetSelectedFiles((await scanner.ScanArchiveFileAsync(zip, null, CancellationToken.None, false))!).ToList();
             var service = new ConversionService(Product) { LookInsideArchives = true, ArchiveOutputAsZip = asZip };
             service.ApplyArchiveOutputPlan(OutputMode.InPlaceAlongside);
 
