@@ -171,6 +171,26 @@ public class ConversionServiceTests
     }
 
     [Fact]
+    public async Task WordStarAndAmiProConvertThroughTheirReadersToTxtAndPdf()
+    {
+        var dir = TestEnvironment.NewTempDir();
+        var ws = Path.Combine(dir, "letter.ws4");
+        File.WriteAllBytes(ws, [.. ".op\r\n"u8, .. "Dear "u8, 0x02, .. "reader"u8, 0x02, .. " of WordSta"u8, (byte)('r' | 0x80), .. "\r\n"u8, 0x1A]);
+        var sam = Path.Combine(dir, "memo.sam");
+        File.WriteAllText(sam, "[ver]\r\n\t4\r\n[edoc]\r\n@Title@Ami <+!>Pro<-!> minutes\r\n");
+        var service = new ConversionService(Product);
+
+        var result = await service.ConvertParallelAsync([Info(ws, dir), Info(sam, dir)], [OutputFormat.Txt, OutputFormat.Pdf],
+            OutputMode.InPlaceAlongside, null, dir, true, ConflictResolution.AutoRename, null, CancellationToken.None, null, false);
+
+        Assert.Equal(4, result.SuccessCount);
+        Assert.Equal("Dear reader of WordStar", File.ReadAllText(Path.Combine(dir, "letter.txt")).Trim());
+        Assert.Equal("Ami Pro minutes", File.ReadAllText(Path.Combine(dir, "memo.txt")).Trim());
+        Assert.Equal("Dear reader of WordStar", (await PdfText(Path.Combine(dir, "letter.pdf"))).Trim());
+        Assert.Equal("Ami Pro minutes", (await PdfText(Path.Combine(dir, "memo.pdf"))).Trim());
+    }
+
+    [Fact]
     public async Task CancellationStopsNewFilesAndKeepsFinishedOutputs()
     {
         var dir = TestEnvironment.NewTempDir();
