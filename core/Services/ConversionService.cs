@@ -138,6 +138,16 @@ public class ConversionService
         foreach (var f in list)
             sizes[f] = SourceSize(f);
         var mapper = new MultiFormatProgressMapper(list.Count, formats.Select(f => f.ToString()).ToList(), sizes.Values.Sum());
+        // Runs append to the product log (windows snapshot it into history); a large one starts afresh.
+        foreach (var logPath in new[] { GetLogFilePath(_product), GetDebugLogFilePath(_product) })
+        {
+            try
+            {
+                if (File.Exists(logPath) && new FileInfo(logPath).Length > 4 * 1024 * 1024)
+                    File.Delete(logPath);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
         Log($"Run started: {list.Count} file(s) -> {string.Join(", ", formats)}; mode {options.Mode}" +
             (options.OutputDirectory != null ? $", output {options.OutputDirectory}" : ""));
         try
