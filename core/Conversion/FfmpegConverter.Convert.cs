@@ -3,7 +3,7 @@ namespace WpdConverter.Core.Conversion;
 /// <summary>Audio and video conversions through ffmpeg. Returns null on success, else the error text.</summary>
 public static partial class FfmpegConverter
 {
-    internal const string FfmpegMissingMessage =
+    private const string FfmpegMissingMessage =
         "ffmpeg was not found. Install ffmpeg (apt-get install ffmpeg; on Windows put ffmpeg.exe and ffprobe.exe beside the app or on the PATH) to convert audio and video.";
 
     // Long recordings take a while on slow machines; the timeout only guards against a hung ffmpeg.

@@ -1,5 +1,3 @@
-using ImageMagick;
-
 namespace WpdConverter.Core.Conversion;
 
 /// <summary>
@@ -8,10 +6,10 @@ namespace WpdConverter.Core.Conversion;
 /// </summary>
 public static class MediaTextExtraction
 {
-    internal const string TesseractMissingMessage =
+    private const string TesseractMissingMessage =
         "tesseract was not found. Install Tesseract OCR (apt-get install tesseract-ocr tesseract-ocr-eng; on Windows the Tesseract-OCR installer) to extract text from images.";
 
-    internal const string WhisperMissingMessage =
+    private const string WhisperMissingMessage =
         "whisper was not found. Install OpenAI Whisper (pip install openai-whisper, which puts the `whisper` command on the PATH) to extract text from speech.";
 
     /// <summary>OCR of an image output, written beside it as "&lt;output&gt;.txt".</summary>
@@ -20,37 +18,18 @@ public static class MediaTextExtraction
         var tesseract = HostLocator.Find("tesseract", "Tesseract-OCR");
         if (tesseract == null)
             return TesseractMissingMessage;
-        string? temp = null;
         try
         {
-            var input = imagePath;
-            if (Path.GetExtension(imagePath).Equals(".pdf", StringComparison.OrdinalIgnoreCase))
-            {
-                // tesseract reads no PDF: the pages (an image converted to PDF) go to a TIFF first.
-                temp = Path.Combine(Path.GetTempPath(), "lc-ocr-" + Guid.NewGuid().ToString("N") + ".tif");
-                await Task.Run(() =>
-                {
-                    using var pages = new MagickImageCollection(imagePath, new MagickReadSettings { Density = new Density(300) });
-                    pages.Write(temp, MagickFormat.Tiff);
-                }, cancellationToken).ConfigureAwait(false);
-                input = temp;
-            }
             // tesseract appends ".txt" to the output base it is given.
-            var result = await ProcessRunner.RunAsync(tesseract, [input, imagePath], TimeSpan.FromMinutes(10),
+            var result = await ProcessRunner.RunAsync(tesseract, [imagePath, imagePath], TimeSpan.FromMinutes(10),
                 cancellationToken).ConfigureAwait(false);
             return result.ExitCode == 0 && File.Exists(imagePath + ".txt")
                 ? null
                 : $"tesseract could not read {Path.GetFileName(imagePath)}: {Tail(result.StdErr)}";
         }
-        catch (Exception ex) when (ex is MagickException or IOException or UnauthorizedAccessException
-                                       or System.ComponentModel.Win32Exception or InvalidOperationException)
+        catch (Exception ex) when (ex is IOException or System.ComponentModel.Win32Exception or InvalidOperationException)
         {
-            return $"Text could not be extracted from {Path.GetFileName(imagePath)}: {ex.Message}";
-        }
-        finally
-        {
-            if (temp != null)
-                try { File.Delete(temp); } catch (IOException) { }
+            return $"tesseract could not be started: {ex.Message}";
         }
     }
 

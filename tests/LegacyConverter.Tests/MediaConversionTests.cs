@@ -1,10 +1,11 @@
 using ImageMagick;
 using ImageMagick.Drawing;
 using WpdConverter.Core.Conversion;
+using WpdConverter.Core.Services;
 
 namespace LegacyConverter.Tests;
 
-/// <summary>Images through Magick.NET, audio/video through ffmpeg, and the text options beside them.</summary>
+/// <summary>Images (Magick.NET) and audio/video (ffmpeg) through the service, with the four media options.</summary>
 public class MediaConversionTests
 {
     private const string Recording =
@@ -16,15 +17,13 @@ public class MediaConversionTests
         var dir = TestEnvironment.NewTempDir();
         var png = DrawTextPng(dir);
 
-        foreach (var (format, expected) in new[] { (OutputFormat.Jpg, MagickFormat.Jpeg), (OutputFormat.Tiff, MagickFormat.Tiff) })
-        {
-            var output = Path.Combine(dir, "out" + format.GetExtension());
-            Assert.Null(await ImageMagickConverter.ConvertAsync(png, output, format, false, CancellationToken.None));
-            Assert.Equal(expected, new MagickImageInfo(output).Format);
-        }
-        var pdf = Path.Combine(dir, "out.pdf");
-        Assert.Null(await ImageMagickConverter.ConvertAsync(png, pdf, OutputFormat.Pdf, false, CancellationToken.None));
-        Assert.StartsWith("%PDF", File.ReadAllText(pdf));
+        var result = await ConvertAsync(new ConversionService(ProductProfile.LegacyConverter), png,
+            OutputFormat.Jpg, OutputFormat.Tiff, OutputFormat.Pdf);
+
+        Assert.Equal(3, result.SuccessCount);
+        Assert.Equal(MagickFormat.Jpeg, new MagickImageInfo(Path.Combine(dir, "drawn.jpg")).Format);
+        Assert.Equal(MagickFormat.Tiff, new MagickImageInfo(Path.Combine(dir, "drawn.tiff")).Format);
+        Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(dir, "drawn.pdf")));
     }
 
     [Fact]
@@ -38,37 +37,37 @@ public class MediaConversionTests
             image.Write(tiff, MagickFormat.Tiff);
         }
 
-        var kept = Path.Combine(dir, "kept.jpg");
-        var srgb = Path.Combine(dir, "srgb.jpg");
-        Assert.Null(await ImageMagickConverter.ConvertAsync(tiff, kept, OutputFormat.Jpg, false, CancellationToken.None));
-        Assert.Null(await ImageMagickConverter.ConvertAsync(tiff, srgb, OutputFormat.Jpg, true, CancellationToken.None));
-        using var keptImage = new MagickImage(kept);
-        using var srgbImage = new MagickImage(srgb);
-        Assert.Equal(ColorSpace.CMYK, keptImage.ColorSpace);
-        Assert.Equal(ColorSpace.sRGB, srgbImage.ColorSpace);
+        await ConvertAsync(new ConversionService(ProductProfile.LegacyConverter), tiff, OutputFormat.Jpg);
+        await ConvertAsync(new ConversionService(ProductProfile.LegacyConverter) { ConvertToSrgb = true }, tiff, OutputFormat.Jpg);
+
+        using var kept = new MagickImage(Path.Combine(dir, "cmyk.jpg"));
+        using var srgb = new MagickImage(Path.Combine(dir, "cmyk (2).jpg"));
+        Assert.Equal(ColorSpace.CMYK, kept.ColorSpace);
+        Assert.Equal(ColorSpace.sRGB, srgb.ColorSpace);
     }
 
     [Fact]
-    public async Task DamagedImage_ReturnsErrorText_AndWritesNothing()
+    public async Task DamagedImage_FailsTheFile_WithImageMagicksError()
     {
         var dir = TestEnvironment.NewTempDir();
         var bad = Path.Combine(dir, "bad.png");
         File.WriteAllBytes(bad, [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]);
-        var output = Path.Combine(dir, "bad.jpg");
 
-        Assert.NotNull(await ImageMagickConverter.ConvertAsync(bad, output, OutputFormat.Jpg, false, CancellationToken.None));
-        Assert.False(File.Exists(output));
+        var result = await ConvertAsync(new ConversionService(ProductProfile.LegacyConverter), bad, OutputFormat.Jpg);
+
+        Assert.Contains("ImageMagick", Assert.Single(result.FailedFiles).Error);
+        Assert.False(File.Exists(Path.Combine(dir, "bad.jpg")));
     }
 
     [Fact]
     public async Task ExtractTextFromImages_WritesDrawnWordsBesideOutput()
     {
         var dir = TestEnvironment.NewTempDir();
-        var jpg = Path.Combine(dir, "scan.jpg");
-        Assert.Null(await ImageMagickConverter.ConvertAsync(DrawTextPng(dir), jpg, OutputFormat.Jpg, false, CancellationToken.None));
+        var png = DrawTextPng(dir);
 
-        Assert.Null(await MediaTextExtraction.OcrAsync(jpg, CancellationToken.None));
-        var text = File.ReadAllText(jpg + ".txt");
+        await ConvertAsync(new ConversionService(ProductProfile.LegacyConverter) { ExtractTextFromImages = true }, png, OutputFormat.Jpg);
+
+        var text = File.ReadAllText(Path.Combine(dir, "drawn.jpg.txt"));
         Assert.Contains("LEGACY", text);
         Assert.Contains("FORMATS", text);
     }
@@ -79,15 +78,13 @@ public class MediaConversionTests
         var dir = TestEnvironment.NewTempDir();
         var video = await MakeVideoAsync(dir);
 
-        foreach (var (format, codecs) in new[]
-                 {
-                     (OutputFormat.Mp4, "h264,aac"), (OutputFormat.WebM, "vp9,opus"), (OutputFormat.Mp3, "mp3"),
-                 })
-        {
-            var output = Path.Combine(dir, "out" + format.GetExtension());
-            Assert.Null(await FfmpegConverter.ConvertAsync(video, output, format, CancellationToken.None));
-            Assert.Equal(codecs, await StreamCodecsAsync(output));
-        }
+        var result = await ConvertAsync(new ConversionService(ProductProfile.LegacyConverter), video,
+            OutputFormat.Mp4, OutputFormat.WebM, OutputFormat.Mp3);
+
+        Assert.Equal(3, result.SuccessCount);
+        Assert.Equal("h264,aac", await StreamCodecsAsync(Path.Combine(dir, "clip.mp4")));
+        Assert.Equal("vp9,opus", await StreamCodecsAsync(Path.Combine(dir, "clip.webm")));
+        Assert.Equal("mp3", await StreamCodecsAsync(Path.Combine(dir, "clip.mp3")));
     }
 
     [Fact]
@@ -96,27 +93,35 @@ public class MediaConversionTests
         var dir = TestEnvironment.NewTempDir();
         var video = await MakeVideoAsync(dir);
 
-        var written = await FfmpegConverter.ExtractSubtitlesAsync(video, Path.Combine(dir, "film.mp4"), CancellationToken.None);
+        await ConvertAsync(new ConversionService(ProductProfile.LegacyConverter) { ExtractEmbeddedSubtitles = true }, video, OutputFormat.Avi);
 
-        var srt = Assert.Single(written);
-        Assert.Equal(Path.Combine(dir, "film.1.srt"), srt);
-        Assert.Contains("Hello from the subtitles", File.ReadAllText(srt));
+        Assert.Contains("Hello from the subtitles", File.ReadAllText(Path.Combine(dir, "clip.1.srt")));
     }
 
     [Fact]
     public async Task ExtractTextFromSpeech_WritesTranscriptBesideMp3()
     {
         var dir = TestEnvironment.NewTempDir();
-        var mp3 = Path.Combine(dir, "chapter one.mp3");
-        Assert.Null(await FfmpegConverter.ConvertAsync(Recording, mp3, OutputFormat.Mp3, CancellationToken.None));
+        var wav = Path.Combine(dir, "chapter one.wav");
+        File.Copy(Recording, wav);
 
-        Assert.Null(await MediaTextExtraction.TranscribeAsync(mp3, CancellationToken.None));
+        await ConvertAsync(new ConversionService(ProductProfile.LegacyConverter) { ExtractTextFromSpeech = true }, wav, OutputFormat.Mp3);
+
+        Assert.True(File.Exists(Path.Combine(dir, "chapter one.mp3")));
         var transcript = File.ReadAllText(Path.Combine(dir, "chapter one.txt"));
         Assert.Contains("consider", transcript);
         Assert.Contains("power", transcript);
     }
 
-    private static string DrawTextPng(string dir)
+    /// <summary>Converts one file next to itself, one pass per format, as the main window does.</summary>
+    internal static Task<ConversionResult> ConvertAsync(ConversionService service, string path, params OutputFormat[] formats)
+    {
+        var dir = Path.GetDirectoryName(path)!;
+        return service.ConvertParallelAsync([ConversionServiceTests.Info(path, dir)], formats, OutputMode.InPlaceAlongside,
+            null, dir, true, ConflictResolution.AutoRename, null, CancellationToken.None, null, false);
+    }
+
+    internal static string DrawTextPng(string dir)
     {
         var path = Path.Combine(dir, "drawn.png");
         using var image = new MagickImage(MagickColors.White, 900, 160);
@@ -125,7 +130,7 @@ public class MediaConversionTests
         return path;
     }
 
-    /// <summary>A one-second legacy MPEG-4 video with a tone and a subtitle stream from an .srt.</summary>
+    /// <summary>A one-second MPEG-4 video with a tone and a subtitle stream from an .srt.</summary>
     private static async Task<string> MakeVideoAsync(string dir)
     {
         var srt = Path.Combine(dir, "subs.srt");
@@ -147,31 +152,42 @@ public class MediaConversionTests
     }
 }
 
-// HostLocator.PathOverride is process-wide, so this runs apart from the tests that need the hosts.
-[CollectionDefinition(nameof(MissingMediaHostsTests), DisableParallelization = true)]
-public class MissingMediaHostsCollection;
-
-/// <summary>Without the hosts on the PATH, each engine and option says what to install instead of throwing.</summary>
-[Collection(nameof(MissingMediaHostsTests))]
+/// <summary>Without a host, the file or the option fails with what to install; nothing throws out of the run.</summary>
+[Collection(nameof(HostSearchCollection))]
 public class MissingMediaHostsTests
 {
     [Fact]
-    public async Task MissingFfmpegTesseractWhisper_ReturnWhatToInstall()
+    public async Task MissingFfmpegTesseractWhisper_SayWhatToInstall()
     {
         var dir = TestEnvironment.NewTempDir();
-        var media = Path.Combine(dir, "a.wav");
-        File.WriteAllBytes(media, [0]);
-        HostLocator.PathOverride = TestEnvironment.NewTempDir();
+        var png = MediaConversionTests.DrawTextPng(dir);
+        var wav = Path.Combine(dir, "tone.wav");
+        var made = await ProcessRunner.RunAsync("ffmpeg", ["-nostdin", "-loglevel", "error", "-f", "lavfi", "-i", "sine=d=1", wav],
+            TimeSpan.FromMinutes(1));
+        Assert.Equal(0, made.ExitCode);
+        // A search path holding ffmpeg alone: no tesseract, no whisper.
+        var onlyFfmpeg = TestEnvironment.NewTempDir();
+        File.CreateSymbolicLink(Path.Combine(onlyFfmpeg, "ffmpeg"), HostLocator.Find("ffmpeg")!);
+        var service = new ConversionService(ProductProfile.LegacyConverter) { ExtractTextFromImages = true, ExtractTextFromSpeech = true };
+        var previous = HostLocator.PathOverride;
         try
         {
-            Assert.Contains("Install ffmpeg",
-                await FfmpegConverter.ConvertAsync(media, Path.Combine(dir, "a.mp3"), OutputFormat.Mp3, CancellationToken.None));
-            Assert.Contains("Install Tesseract", await MediaTextExtraction.OcrAsync(media, CancellationToken.None));
-            Assert.Contains("Install OpenAI Whisper", await MediaTextExtraction.TranscribeAsync(media, CancellationToken.None));
+            HostLocator.PathOverride = onlyFfmpeg;
+            var withFfmpeg = await MediaConversionTests.ConvertAsync(service, wav, OutputFormat.Mp3);
+            var image = await MediaConversionTests.ConvertAsync(service, png, OutputFormat.Jpg);
+            HostLocator.PathOverride = TestEnvironment.NewTempDir();
+            var noFfmpeg = await MediaConversionTests.ConvertAsync(service, wav, OutputFormat.Flac);
+
+            Assert.Equal(1, withFfmpeg.SuccessCount);
+            Assert.Equal(1, image.SuccessCount);
+            Assert.Contains("Install ffmpeg", Assert.Single(noFfmpeg.FailedFiles).Error);
         }
         finally
         {
-            HostLocator.PathOverride = null;
+            HostLocator.PathOverride = previous;
         }
+        var log = File.ReadAllText(ConversionService.GetLogFilePath(ProductProfile.LegacyConverter));
+        Assert.Contains("Install Tesseract", log);
+        Assert.Contains("Install OpenAI Whisper", log);
     }
 }
