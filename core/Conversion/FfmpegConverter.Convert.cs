@@ -15,7 +15,7 @@ public static partial class FfmpegConverter
         var codecs = CodecArguments(format);
         if (codecs == null)
             return $"Audio and video cannot be converted to {format}.";
-        var ffmpeg = LocateFfmpeg();
+        var ffmpeg = FindFfmpeg();
         if (ffmpeg == null)
             return FfmpegMissingMessage;
 
@@ -32,7 +32,7 @@ public static partial class FfmpegConverter
             TryDeleteOutput(outputPath);
             return result.TimedOut
                 ? $"ffmpeg timed out converting {Path.GetFileName(inputPath)}."
-                : $"ffmpeg could not convert {Path.GetFileName(inputPath)}: {StderrTail(result.StdErr)}";
+                : $"ffmpeg could not convert {Path.GetFileName(inputPath)}: {LastLine(result.StdErr) ?? "ffmpeg exited with code " + result.ExitCode}";
         }
         catch (OperationCanceledException)
         {
@@ -51,7 +51,7 @@ public static partial class FfmpegConverter
         CancellationToken cancellationToken)
     {
         var written = new List<string>();
-        var ffmpeg = LocateFfmpeg();
+        var ffmpeg = FindFfmpeg();
         if (ffmpeg == null)
             return written;
         try
@@ -68,7 +68,7 @@ public static partial class FfmpegConverter
     private static async Task WriteSubtitleStreamsAsync(string ffmpeg, string inputPath, string outputPath,
         List<string> written, CancellationToken cancellationToken)
     {
-        var count = await CountSubtitleStreamsAsync(ffmpeg, inputPath, cancellationToken).ConfigureAwait(false);
+        var count = (await ProbeMediaAsync(inputPath).ConfigureAwait(false))?.SubtitleStreamCount ?? 0;
         var dir = Path.GetDirectoryName(Path.GetFullPath(outputPath))!;
         var stem = Path.GetFileNameWithoutExtension(outputPath);
         for (int i = 0; i < count; i++)
@@ -105,34 +105,6 @@ public static partial class FfmpegConverter
             OutputFormat.Ogg => ["-vn", "-c:a", "libvorbis", "-q:a", "5"],
             _ => null,
         };
-    }
-
-    private static async Task<int> CountSubtitleStreamsAsync(string ffmpeg, string inputPath, CancellationToken cancellationToken)
-    {
-        var ffprobe = LocateFfprobe(ffmpeg);
-        if (ffprobe == null)
-            return 0;
-        var result = await ProcessRunner.RunAsync(ffprobe,
-            ["-v", "error", "-select_streams", "s", "-show_entries", "stream=index", "-of", "csv=p=0", inputPath],
-            TimeSpan.FromMinutes(2), cancellationToken).ConfigureAwait(false);
-        return result.ExitCode == 0
-            ? result.StdOut.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Length
-            : 0;
-    }
-
-    // Until the preview's FindFfmpeg/FindFfprobe land, the same lookup: beside the app, Program Files, PATH.
-    private static string? LocateFfmpeg() => HostLocator.Find("ffmpeg", Path.Combine("ffmpeg", "bin"), "ffmpeg");
-
-    private static string? LocateFfprobe(string ffmpeg)
-    {
-        var beside = Path.Combine(Path.GetDirectoryName(ffmpeg)!, Path.GetFileName(ffmpeg).Replace("ffmpeg", "ffprobe"));
-        return File.Exists(beside) ? beside : HostLocator.Find("ffprobe", Path.Combine("ffmpeg", "bin"), "ffmpeg");
-    }
-
-    private static string StderrTail(string text)
-    {
-        var lines = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        return lines.Length == 0 ? "unknown error" : string.Join(" ", lines.TakeLast(3));
     }
 
     private static void TryDeleteOutput(string path)
