@@ -142,7 +142,7 @@ public static class FormatRegistry
             OutputFormat.Xlsx or OutputFormat.Xls or OutputFormat.Csv or OutputFormat.Tsv or OutputFormat.Sqlite =>
                 family is OutputFamily.Document or OutputFamily.Spreadsheet or OutputFamily.Database,
             OutputFormat.Pptx => family == OutputFamily.Presentation,
-            OutputFormat.Original or OutputFormat.Jpg or OutputFormat.Png or OutputFormat.Tiff => family == OutputFamily.Image,
+            OutputFormat.Original or OutputFormat.Jpg or OutputFormat.Png or OutputFormat.Tiff or OutputFormat.WebP => family == OutputFamily.Image,
             OutputFormat.Mp4 or OutputFormat.WebM or OutputFormat.Mkv or OutputFormat.Avi or OutputFormat.Mov =>
                 family == OutputFamily.Video,
             OutputFormat.Mp3 or OutputFormat.M4a or OutputFormat.Wav or OutputFormat.Flac or OutputFormat.Ogg => media,

@@ -16,6 +16,7 @@ public static class ImageMagickConverter
             OutputFormat.Jpg => MagickFormat.Jpeg,
             OutputFormat.Png => MagickFormat.Png,
             OutputFormat.Tiff => MagickFormat.Tiff,
+            OutputFormat.WebP => MagickFormat.WebP,
             OutputFormat.Pdf => MagickFormat.Pdf,
             _ => MagickFormat.Unknown,
         };

@@ -7,7 +7,7 @@ namespace WpdConverter.Core.Conversion;
 public enum OutputFormat
 {
     Auto, Skip, Pdf, Html, Markdown, Docx, Rtf, Txt, Odt, Epub, Xlsx, Xls, Csv, Tsv, Sqlite, Pptx,
-    Original, Jpg, Png, Tiff, Mp4, WebM, Mkv, Avi, Mov, Mp3, M4a, Wav, Flac, Ogg,
+    Original, Jpg, Png, Tiff, Mp4, WebM, Mkv, Avi, Mov, Mp3, M4a, Wav, Flac, Ogg, WebP,
 }
 
 /// <summary>Where output goes.</summary>

@@ -12,17 +12,18 @@ public class MediaConversionTests
         "/usr/share/pocketsphinx/test/data/librivox/sense_and_sensibility_01_austen_64kb-0870.wav";
 
     [Fact]
-    public async Task Png_ConvertsToJpgTiffAndPdf()
+    public async Task Png_ConvertsToJpgTiffWebPAndPdf()
     {
         var dir = TestEnvironment.NewTempDir();
         var png = DrawTextPng(dir);
 
         var result = await ConvertAsync(new ConversionService(ProductProfile.LegacyConverter), png,
-            OutputFormat.Jpg, OutputFormat.Tiff, OutputFormat.Pdf);
+            OutputFormat.Jpg, OutputFormat.Tiff, OutputFormat.WebP, OutputFormat.Pdf);
 
-        Assert.Equal(3, result.SuccessCount);
+        Assert.Equal(4, result.SuccessCount);
         Assert.Equal(MagickFormat.Jpeg, new MagickImageInfo(Path.Combine(dir, "drawn.jpg")).Format);
         Assert.Equal(MagickFormat.Tiff, new MagickImageInfo(Path.Combine(dir, "drawn.tiff")).Format);
+        Assert.Equal(MagickFormat.WebP, new MagickImageInfo(Path.Combine(dir, "drawn.webp")).Format);
         Assert.StartsWith("%PDF", File.ReadAllText(Path.Combine(dir, "drawn.pdf")));
     }
 
