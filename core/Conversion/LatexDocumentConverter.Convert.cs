@@ -1,6 +1,3 @@
-using SharpCompress.Archives;
-using SharpCompress.Common;
-
 namespace WpdConverter.Core.Conversion;
 
 /// <summary>LaTeX conversion with pandoc: a .tex file, a TeX project folder or a TeX project archive.</summary>
@@ -46,10 +43,10 @@ public static partial class LatexDocumentConverter
             }
             else
             {
-                extracted = Path.Combine(Path.GetTempPath(), "lc-tex-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(extracted);
-                ArchiveFactory.WriteToDirectory(inputPath, extracted,
-                    new ExtractionOptions { ExtractFullPath = true, Overwrite = true });
+                // The scanner's extractor: it skips entries that would leave the folder.
+                extracted = await ArchiveExtractor.ExtractAsync(inputPath, cancellationToken).ConfigureAwait(false);
+                if (extracted == null)
+                    return "Could not read " + Path.GetFileName(inputPath) + ".";
                 main = FindMainFile(extracted);
             }
             if (main == null)
@@ -67,15 +64,14 @@ public static partial class LatexDocumentConverter
                     + (result.StdErr.Trim() is { Length: > 0 } err ? err : "exit code " + result.ExitCode);
             return null;
         }
-        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException
-                                       or ArchiveException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidOperationException)
         {
             return "Could not read " + Path.GetFileName(inputPath) + ": " + e.Message;
         }
         finally
         {
             if (extracted != null)
-                try { Directory.Delete(extracted, true); } catch (IOException) { }
+                ArchiveExtractor.RetireExtractRoots([extracted]);
         }
     }
 

@@ -1,5 +1,5 @@
-using System.Text.Json;
 using WpdConverter.Core.Conversion;
+using WpdConverter.Core.Services;
 
 namespace PmdConverter.Preview;
 
@@ -22,8 +22,8 @@ public static class ConversionLibraryHost
     private static readonly StringComparer PathComparer =
         OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
 
-    private static string RecentsPath => Path.Combine(ProductProfile.LegacyConverter.DataDirectory, "library-recents.json");
-    private static string TrialPath => Path.Combine(ProductProfile.LegacyConverter.DataDirectory, "library-search-trial.json");
+    private static string RecentsPath => DataStore.PathOf(ProductProfile.LegacyConverter, "library-recents.json");
+    private static string TrialPath => DataStore.PathOf(ProductProfile.LegacyConverter, "library-search-trial.json");
 
     /// <summary>Adds the folder or moves it to the front with the new name, count and time.</summary>
     public static void RecordLibrary(string folderPath, string? displayName, int? fileCount)
@@ -34,7 +34,7 @@ public static class ConversionLibraryHost
             var list = ReadRecents();
             list.RemoveAll(e => PathComparer.Equals(e.FolderPath, path));
             list.Insert(0, new RecentLibraryEntry(displayName, path, fileCount, DateTimeOffset.UtcNow));
-            WriteJson(RecentsPath, list.Take(MaxStoredRecents).ToList());
+            DataStore.Write(RecentsPath, list.Take(MaxStoredRecents).ToList());
         }
     }
 
@@ -51,14 +51,14 @@ public static class ConversionLibraryHost
         {
             var list = ReadRecents();
             if (list.RemoveAll(e => PathComparer.Equals(e.FolderPath, path)) > 0)
-                WriteJson(RecentsPath, list);
+                DataStore.Write(RecentsPath, list);
         }
     }
 
     public static void ClearRecentLibrary()
     {
         lock (Gate)
-            WriteJson(RecentsPath, new List<RecentLibraryEntry>());
+            DataStore.Write(RecentsPath, new List<RecentLibraryEntry>());
     }
 
     public static SearchTrialStatus GetSearchTrialStatus()
@@ -75,7 +75,7 @@ public static class ConversionLibraryHost
             var used = ReadTrialUsed();
             if (used >= SearchTrialLimit)
                 return false;
-            WriteJson(TrialPath, new TrialState(used + 1));
+            DataStore.Write(TrialPath, new TrialState(used + 1));
             return true;
         }
     }
@@ -89,31 +89,11 @@ public static class ConversionLibraryHost
     private sealed record TrialState(int Used);
 
     // A missing or unreadable trial file counts as unused: the file only records spent searches.
-    private static int ReadTrialUsed() => Math.Max(0, ReadJson<TrialState>(TrialPath)?.Used ?? 0);
+    private static int ReadTrialUsed() => Math.Max(0, DataStore.Read<TrialState>(TrialPath)?.Used ?? 0);
 
     private static List<RecentLibraryEntry> ReadRecents() =>
-        ReadJson<List<RecentLibraryEntry>>(RecentsPath)?.Where(e => !string.IsNullOrWhiteSpace(e.FolderPath)).ToList() ?? [];
+        DataStore.Read<List<RecentLibraryEntry>>(RecentsPath)?.Where(e => !string.IsNullOrWhiteSpace(e.FolderPath)).ToList() ?? [];
 
     private static string NormalizeFolder(string folderPath) =>
         Path.TrimEndingDirectorySeparator(Path.GetFullPath(folderPath));
-
-    private static T? ReadJson<T>(string path) where T : class
-    {
-        try
-        {
-            return File.Exists(path) ? JsonSerializer.Deserialize<T>(File.ReadAllText(path)) : null;
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
-        {
-            return null;
-        }
-    }
-
-    /// <summary>Written beside and moved over, so a crash mid-write leaves the old file intact.</summary>
-    private static void WriteJson<T>(string path, T value)
-    {
-        var temp = path + ".tmp";
-        File.WriteAllText(temp, JsonSerializer.Serialize(value));
-        File.Move(temp, path, overwrite: true);
-    }
 }

@@ -191,8 +191,9 @@ public class ConversionService
         var work = Path.Combine(Path.GetTempPath(), "lc-conv-" + Guid.NewGuid().ToString("N"));
         try
         {
-            var engine = EngineFor(path);
-            var family = engine == ConversionEngine.Latex ? OutputFamily.Document : FormatRegistry.GetFamily(path);
+            // The registry also places TeX project folders and archives (as LaTeX documents).
+            var engine = FormatRegistry.GetEngine(path);
+            var family = FormatRegistry.GetFamily(path);
             var label = FormatRegistry.GetDetectedFormatLabel(path);
             target = pass.Format == OutputFormat.Auto ? ResolveSmartTarget(path, engine, family) : pass.Format;
 
@@ -289,17 +290,6 @@ public class ConversionService
             }
         }
         pass.Completed(file, path);
-    }
-
-    private static ConversionEngine EngineFor(string path)
-    {
-        var engine = FormatRegistry.GetEngine(path);
-        if (engine != ConversionEngine.None)
-            return engine;
-        // TeX projects (a folder or an archive) convert as one LaTeX document.
-        if (Directory.Exists(path) ? LatexDocumentConverter.IsTexProjectDirectory(path) : LatexDocumentConverter.IsTexProjectArchive(path))
-            return ConversionEngine.Latex;
-        return engine;
     }
 
     private OutputFormat ResolveSmartTarget(string path, ConversionEngine engine, OutputFamily family)
