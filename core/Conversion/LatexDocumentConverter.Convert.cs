@@ -37,17 +37,18 @@ public static partial class LatexDocumentConverter
             {
                 main = FindMainFile(inputPath);
             }
-            else if (FormatRegistry.GetEngine(inputPath) == ConversionEngine.Latex)
-            {
-                main = inputPath;
-            }
-            else
+            // Tested before the single-file case: the registry places TeX project archives as LaTeX too.
+            else if (ArchiveFormats.IsArchiveFile(inputPath))
             {
                 // The scanner's extractor: it skips entries that would leave the folder.
                 extracted = await ArchiveExtractor.ExtractAsync(inputPath, cancellationToken).ConfigureAwait(false);
                 if (extracted == null)
                     return "Could not read " + Path.GetFileName(inputPath) + ".";
                 main = FindMainFile(extracted);
+            }
+            else
+            {
+                main = inputPath;
             }
             if (main == null)
                 return "No main .tex file (one with \\documentclass) was found in " + Path.GetFileName(inputPath) + ".";

@@ -79,7 +79,7 @@ public class ReaderTests
     }
 
     [Fact]
-    public async Task TexProjectFolderConvertsToDocxWithItsInputs()
+    public async Task TexProjectFolderAndArchiveConvertToDocxWithTheirInputs()
     {
         var project = Path.Combine(TestEnvironment.NewTempDir(), "thesis");
         Directory.CreateDirectory(Path.Combine(project, "sections"));
@@ -87,14 +87,19 @@ public class ReaderTests
         File.WriteAllText(Path.Combine(project, "macros.tex"), "\\newcommand{\\x}{x}\n");
         File.WriteAllText(Path.Combine(project, "main.tex"),
             "\\documentclass{article}\n\\begin{document}\nIntroduction comes first.\n\n\\input{sections/results}\n\\end{document}\n");
-        var docx = Path.Combine(project, "..", "thesis.docx");
+        var archive = Path.Combine(project, "..", "thesis.zip");
+        ZipFile.CreateFromDirectory(project, archive);
 
-        Assert.Null(await LatexDocumentConverter.ConvertAsync(project, docx, OutputFormat.Docx, CancellationToken.None));
-        using var zip = ZipFile.OpenRead(docx);
-        using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open());
-        var xml = reader.ReadToEnd();
-        Assert.Contains("Introduction comes first.", xml);
-        Assert.Contains("Results were conclusive.", xml);
+        foreach (var input in new[] { project, archive })
+        {
+            var docx = Path.Combine(project, "..", Path.GetFileName(input) + ".docx");
+            Assert.Null(await LatexDocumentConverter.ConvertAsync(input, docx, OutputFormat.Docx, CancellationToken.None));
+            using var zip = ZipFile.OpenRead(docx);
+            using var reader = new StreamReader(zip.GetEntry("word/document.xml")!.Open());
+            var xml = reader.ReadToEnd();
+            Assert.Contains("Introduction comes first.", xml);
+            Assert.Contains("Results were conclusive.", xml);
+        }
     }
 
     private static async Task<string> Mutool(params string[] args)
