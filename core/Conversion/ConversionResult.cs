@@ -10,7 +10,9 @@ public class ConversionResult
     public int FailureCount => FailedFiles.Count;
     public int SkippedCount => SkippedFiles.Count;
     public int TotalCount => SuccessCount + FailureCount + SkippedCount;
-    public long TotalInputSize => SuccessfulFiles.Sum(f => f.SourceFile.FileSize);
+    // A source converted to several formats counts once.
+    public long TotalInputSize => SuccessfulFiles.Select(f => f.SourceFile)
+        .DistinctBy(f => f.FullPath, StringComparer.OrdinalIgnoreCase).Sum(f => f.FileSize);
     public long TotalOutputSize => SuccessfulFiles.Sum(f => f.OutputSize);
     public string? Error { get; set; }
 }

@@ -39,10 +39,9 @@ public static class LibreOfficeConverter
     internal static async Task<string?> ConvertAsync(string inputPath, string outputPath, OutputFormat format,
         string? inputFilter, CancellationToken cancellationToken)
     {
-        var error = await ConvertOnceAsync(inputPath, outputPath, format, inputFilter, cancellationToken);
-        if (error == null || !error.Contains("no export filter", StringComparison.OrdinalIgnoreCase)
-            || format is not (OutputFormat.Xlsx or OutputFormat.Xls or OutputFormat.Csv or OutputFormat.Tsv or OutputFormat.Sqlite))
-            return error;
+        if (format is not (OutputFormat.Xlsx or OutputFormat.Xls or OutputFormat.Csv or OutputFormat.Tsv or OutputFormat.Sqlite)
+            || FormatRegistry.GetFamily(inputPath) is OutputFamily.Spreadsheet or OutputFamily.Database)
+            return await ConvertOnceAsync(inputPath, outputPath, format, inputFilter, cancellationToken);
 
         // A text document has no sheet export: its HTML is opened in Calc, which turns its tables into sheets.
         var bridge = Path.Combine(Path.GetTempPath(), "lc-lo-" + Guid.NewGuid().ToString("N"));

@@ -20,6 +20,7 @@ public static class WpdMetadataExtractor
         // Reading headers of thousands of files should not hold the UI thread.
         return Task.Run(() =>
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(csvPath))!);
             using var writer = new StreamWriter(csvPath, false, new UTF8Encoding(true));
             writer.WriteLine(DataStore.CsvLine(
                 new[] { "Name", "Folder", "Size", "Created", "Modified", "Detected Format" }.Concat(SummaryFields)));

@@ -14,9 +14,10 @@ public class ConversionService
 {
     private readonly ProductProfile _product;
     private readonly object _logLock = new();
-    // Archive path -> its "(converted)" folder, collected during the passes and packed afterwards.
-    private readonly ConcurrentDictionary<string, string> _archiveFolders = new(StringComparer.OrdinalIgnoreCase);
+    // Archive path -> its "(converted)" folder and, for zip output, the zip it is packed into afterwards.
+    private readonly ConcurrentDictionary<string, (string Folder, string Zip)> _archiveFolders = new(StringComparer.OrdinalIgnoreCase);
     private OutputMode? _archiveMode;
+    private ConflictResolution _archiveConflict;
 
     public ConversionService(ProductProfile product)
     {
@@ -70,24 +71,28 @@ public class ConversionService
                 preserveMetadata, SingleFolder: false),
             progress, cancellationToken);
 
-    /// <summary>With ArchiveOutputAsZip, packs each archive's "(converted)" folder into "&lt;name&gt;-converted.zip".</summary>
+    /// <summary>
+    /// With ArchiveOutputAsZip, packs what the run wrote for each archive into "&lt;name&gt;-converted.zip",
+    /// by the run's conflict rule.
+    /// </summary>
     public Task<IReadOnlyList<string>> FinalizeArchivesAsync() => Task.Run<IReadOnlyList<string>>(() =>
     {
         var zips = new List<string>();
-        var folders = _archiveFolders.Values.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var plans = _archiveFolders.Values.ToList();
         _archiveFolders.Clear();
         if (!ArchiveOutputAsZip)
             return zips;
-        foreach (var folder in folders.Where(Directory.Exists))
+        foreach (var (folder, planned) in plans.Where(p => Directory.Exists(p.Folder)))
         {
-            var name = Path.GetFileName(folder);
-            name = name.EndsWith(" (converted)", StringComparison.Ordinal) ? name[..^" (converted)".Length] : name;
-            var zip = Path.Combine(Path.GetDirectoryName(folder)!, name + "-converted.zip");
+            var zip = planned;
             try
             {
+                if (File.Exists(zip) && _archiveConflict == ConflictResolution.Skip)
+                    continue;
+                for (int n = 2; File.Exists(zip) && _archiveConflict == ConflictResolution.AutoRename; n++)
+                    zip = Path.ChangeExtension(planned, null) + $" ({n}).zip";
                 File.Delete(zip);
                 ZipFile.CreateFromDirectory(folder, zip);
-                Directory.Delete(folder, recursive: true);
                 zips.Add(zip);
                 Log($"Packed {folder} into {zip}");
                 NotifyOutput(zip);
@@ -95,6 +100,11 @@ public class ConversionService
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 Log($"Could not pack {folder}: {ex.Message}");
+            }
+            finally
+            {
+                // The staging folder goes, and its private parent with it once empty.
+                try { Directory.Delete(folder, recursive: true); Directory.Delete(Path.GetDirectoryName(folder)!); } catch (Exception) { }
             }
         }
         return zips;
@@ -134,6 +144,7 @@ public class ConversionService
             formats = [OutputFormat.Auto];
         var result = new ConversionResult();
         var run = new RunState();
+        _archiveConflict = options.Conflict;
         var sizes = new Dictionary<WpdFileInfo, long>();
         foreach (var f in list)
             sizes[f] = SourceSize(f);
@@ -393,6 +404,10 @@ public class ConversionService
     private string? ReserveOutputPath(WpdFileInfo file, OutputFormat target, RunOptions options, RunState run)
     {
         var dir = OutputDirectoryFor(file, options);
+        // Skip leaves an archive's earlier zip as it is, so its entries aren't converted again.
+        if (IsArchiveEntry(file) && ArchiveOutputAsZip && options.Conflict == ConflictResolution.Skip
+            && File.Exists(_archiveFolders[Path.GetFullPath(file.SourceArchivePath!)].Zip))
+            return null;
         Directory.CreateDirectory(dir);
         var source = file.FullPath.TrimEnd('/', '\\');
         var stem = FilenamePattern.Apply(options.Pattern, source, target);
@@ -451,7 +466,10 @@ public class ConversionService
         var name = Path.GetFileNameWithoutExtension(archive);
         if (name.EndsWith(".tar", StringComparison.OrdinalIgnoreCase))
             name = name[..^4];
-        var folder = _archiveFolders.GetOrAdd(archive, _ => Path.Combine(baseDir, name + " (converted)"));
+        // Zip output is staged in a private folder, so only what this run writes is packed.
+        var folder = _archiveFolders.GetOrAdd(archive, _ => (ArchiveOutputAsZip
+            ? Path.Combine(Path.GetTempPath(), "lc-zip-" + Guid.NewGuid().ToString("N"), name + " (converted)")
+            : Path.Combine(baseDir, name + " (converted)"), Path.Combine(baseDir, name + "-converted.zip"))).Folder;
         // Entry folders are mirrored; ".." segments can't climb out of the folder.
         var parts = (file.ArchiveEntryPath ?? "").Split('/', '\\', StringSplitOptions.RemoveEmptyEntries)
             .SkipLast(1).Where(p => p is not ("." or "..")).ToArray();

@@ -365,6 +365,10 @@ public partial class MainWindow : Window
 
                 RefreshLifetimeTotalDuringRun(p);
 
+                // The pass under way is where a resume starts: earlier formats are done for every file.
+                if (_conversionCheckpoint != null)
+                    _conversionCheckpoint.CurrentFormatIndex = startFormatIndex + p.ActiveFileFormatsCompleted;
+
                 // Each completed source is queued for a checkpoint save so an interrupted run
                 // resumes after the last finished file.
                 if (!string.IsNullOrEmpty(p.LastCompletedSourcePath) && _conversionCheckpoint != null)

@@ -25,6 +25,7 @@ public class ConversionServiceTests
             null, dir, true, ConflictResolution.AutoRename, new SyncProgress(reports), CancellationToken.None, null, false);
 
         Assert.Equal(4, result.SuccessCount);
+        Assert.Equal(new FileInfo(wpd).Length, result.TotalInputSize);
         Assert.Contains("Quarterly budget memo", await PdfText(Path.Combine(dir, "memo.pdf")));
         Assert.Contains("Quarterly budget memo", ZipEntryText(Path.Combine(dir, "memo.docx"), "word/document.xml"));
         // LibreOffice's HTML wraps long lines.
@@ -71,6 +72,32 @@ public class ConversionServiceTests
         while (reader.Read())
             rows.Add(reader.GetString(0));
         Assert.Equal(["Apple=3", "Pear, green=5"], rows);
+    }
+
+    [Fact]
+    public async Task DocumentsConvertToXlsxAndCsvThroughTheHtmlBridge()
+    {
+        var dir = TestEnvironment.NewTempDir();
+        var txt = Path.Combine(dir, "memo.txt");
+        File.WriteAllText(txt, "Board memo text");
+        var doc = await LibreOfficeWrites(txt, "doc");
+        File.Move(txt, Path.Combine(dir, "letter.txt"));
+        var rtf = await LibreOfficeWrites(Path.Combine(dir, "letter.txt"), "rtf");
+        File.Delete(Path.Combine(dir, "letter.txt"));
+        var ws = Path.Combine(dir, "notes.ws");
+        File.WriteAllBytes(ws, [.. "Dear "u8, 0x02, .. "reader"u8, 0x02, .. "\r\n"u8, 0x1A]);
+        var service = new ConversionService(Product);
+
+        var result = await service.ConvertParallelAsync([Info(doc, dir), Info(rtf, dir), Info(ws, dir)],
+            [OutputFormat.Xlsx, OutputFormat.Csv], OutputMode.InPlaceAlongside, null, dir, true,
+            ConflictResolution.AutoRename, null, CancellationToken.None, null, false);
+
+        Assert.Equal(6, result.SuccessCount);
+        foreach (var (stem, text) in new[] { ("memo", "Board memo text"), ("letter", "Board memo text"), ("notes", "Dear reader") })
+        {
+            Assert.Contains(text, ZipEntryText(Path.Combine(dir, stem + ".xlsx"), "xl/sharedStrings.xml"));
+            Assert.Contains(text, File.ReadAllText(Path.Combine(dir, stem + ".csv")));
+        }
     }
 
     [Fact]
@@ -168,6 +195,47 @@ public class ConversionServiceTests
                 Assert.Contains("Second entry", await PdfText(Path.Combine(folder, "old", "two.pdf")));
             }
         }
+    }
+
+    [Fact]
+    public async Task ZipOutputRerunFollowsTheConflictRuleAndPacksOnlyItsOwnOutputs()
+    {
+        var dir = TestEnvironment.NewTempDir();
+        var zip = Path.Combine(dir, "docs.zip");
+        using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            archive.CreateEntryFromFile(WriteWordPerfect(Path.Combine(TestEnvironment.NewTempDir(), "one.wpd"), "First entry"), "one.wpd");
+        var scanner = new DirectoryScanner(Product);
+        var entries = scanner.GetSelectedFiles((await scanner.ScanArchiveFileAsync(zip, null, CancellationToken.None, false))!).ToList();
+
+        async Task<(ConversionResult Result, IReadOnlyList<string> Zips)> Run(OutputFormat format, ConflictResolution rule)
+        {
+            var service = new ConversionService(Product) { LookInsideArchives = true, ArchiveOutputAsZip = true };
+            service.ApplyArchiveOutputPlan(OutputMode.InPlaceAlongside);
+            var result = await service.ConvertParallelAsync(entries, [format], OutputMode.InPlaceAlongside,
+                null, dir, true, rule, null, CancellationToken.None, null, false);
+            return (result, await service.FinalizeArchivesAsync());
+        }
+        string[] Names(string path)
+        {
+            using var packed = ZipFile.OpenRead(path);
+            return packed.Entries.Select(e => e.FullName).ToArray();
+        }
+
+        await Run(OutputFormat.Pdf, ConflictResolution.AutoRename);
+        var kept = await Run(OutputFormat.Txt, ConflictResolution.AutoRename);
+        Assert.Equal(Path.Combine(dir, "docs-converted (2).zip"), Assert.Single(kept.Zips));
+        Assert.Equal(["one.pdf"], Names(Path.Combine(dir, "docs-converted.zip")));
+        Assert.Equal(["one.txt"], Names(kept.Zips[0]));
+
+        var skipped = await Run(OutputFormat.Txt, ConflictResolution.Skip);
+        Assert.Equal(0, skipped.Result.SuccessCount);
+        Assert.Empty(skipped.Zips);
+        Assert.Equal(["one.pdf"], Names(Path.Combine(dir, "docs-converted.zip")));
+
+        var replaced = await Run(OutputFormat.Txt, ConflictResolution.Overwrite);
+        Assert.Equal(Path.Combine(dir, "docs-converted.zip"), Assert.Single(replaced.Zips));
+        Assert.Equal(["one.txt"], Names(replaced.Zips[0]));
+        Assert.Equal(3, Directory.GetFiles(dir).Length);
     }
 
     [Fact]
