@@ -94,7 +94,8 @@ public static class ImportListReader
 /// </summary>
 public static class FilenamePattern
 {
-    private const string SampleSource = "Report.wpd";
+    /// <summary>The source name a preview shows; with Smart, its target is the one a run gives this file.</summary>
+    public const string SampleSource = "Report.wpd";
 
     // Not allowed in Windows file names; replaced the same way on every system so names don't differ.
     private static readonly char[] Invalid = ['<', '>', ':', '"', '/', '\\', '|', '?', '*'];

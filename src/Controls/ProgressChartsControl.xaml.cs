@@ -34,8 +34,8 @@ public partial class ProgressChartsControl : UserControl
         BytesText.Text = $"{WpdFileInfo.FormatSize(snapshot.CompletedSourceBytes)} done, {WpdFileInfo.FormatSize(snapshot.RemainingSourceBytes)} left"
             + (snapshot.LatestBytesPerSecond > 0 ? $" · {WpdFileInfo.FormatSize((long)snapshot.LatestBytesPerSecond)}/s" : "");
 
-        SizeBucketList.ItemsSource = Rows(snapshot.SizeBuckets, b => b.Label, b => b.Queued + b.Completed,
-            b => b.Completed, b => $"{b.Completed} of {b.Queued + b.Completed}");
+        SizeBucketList.ItemsSource = Rows(snapshot.SizeBuckets, b => b.Label, b => b.Queued,
+            b => b.Completed, b => $"{b.Completed} of {b.Queued}");
         CompletedTypeList.ItemsSource = Rows(snapshot.CompletedByType, t => t.Type, t => t.Count, t => t.Count, t => t.Count.ToString());
         RemainingTypeList.ItemsSource = Rows(snapshot.RemainingByType, t => t.Type, t => t.Count, t => t.Count, t => t.Count.ToString());
         FormatSizeList.ItemsSource = Rows(snapshot.FormatSizeTotals ?? [], f => f.Label, f => f.Bytes, f => f.Bytes,

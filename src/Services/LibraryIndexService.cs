@@ -65,7 +65,9 @@ internal sealed class LibraryIndexService : IDisposable
             var builder = new SqliteConnectionStringBuilder
             {
                 DataSource = dbPath,
-                Mode = SqliteOpenMode.ReadWriteCreate
+                Mode = SqliteOpenMode.ReadWriteCreate,
+                // A pooled connection would keep the deleted database alive and reopen it here.
+                Pooling = false
             };
 
             var connection = new SqliteConnection(builder.ToString());

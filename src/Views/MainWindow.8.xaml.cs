@@ -74,6 +74,8 @@ namespace LegacyConverter.App.Views
             // The preview uses the first selected format. If none is selected, it gets the default
             // value.
             var firstFormat = GetSelectedFormats().FirstOrDefault();
+            if (firstFormat == OutputFormat.Auto)
+                firstFormat = ResolveSmartTargetForFile(FilenamePattern.SampleSource);
             PatternPreview.Text = Localization.Strings.Status_PreviewPrefix + " " + FilenamePattern.Preview(pattern, firstFormat);
         }
 

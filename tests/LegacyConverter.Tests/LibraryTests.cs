@@ -24,6 +24,8 @@ public class LibraryTests
         File.WriteAllText(Path.Combine(lib, "media", "talk.txt"), "the narrator describes a platypus swimming");
 
         using var index = new LibraryIndexService();
+        // As after a run and again when the library window opens: each document stays one hit.
+        await index.RebuildAsync(lib);
         await index.RebuildAsync(lib);
 
         Assert.Contains("aardvark", Assert.Single(index.Search("aardvark")).Snippet);
