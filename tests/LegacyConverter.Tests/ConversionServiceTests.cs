@@ -169,15 +169,7 @@ public class ConversionServiceTests
 
         foreach (var asZip in new[] { true, false })
         {
-            // Entries as the main window hands them over: extracted by the scanner, pointing at their archive.
-            var scanner = new DirectoryScanner(Product);
-            var entries = scanner.GetSelectedFiles((await scanner.ScanArchiveFileAsync(zip, null, CancellationToken.None, false))!).ToList();
-            var service = new ConversionService(Product) { LookInsideArchives = true, ArchiveOutputAsZip = asZip };
-            service.ApplyArchiveOutputPlan(OutputMode.InPlaceAlongside);
-
-            var result = await service.ConvertParallelAsync(entries, [OutputFormat.Pdf], OutputMode.InPlaceAlongside,
-                null, dir, true, ConflictResolution.AutoRename, null, CancellationToken.None, null, false);
-            var packed = await service.FinalizeArchivesAsync();
+            var (result, packed) = await ConvertArchiveAsync(zip, asZip, OutputFormat.Pdf, ConflictResolution.AutoRename);
 
             Assert.Equal(2, result.SuccessCount);
             var folder = Path.Combine(dir, "docs (converted)");
@@ -204,17 +196,8 @@ public class ConversionServiceTests
         var zip = Path.Combine(dir, "docs.zip");
         using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
             archive.CreateEntryFromFile(WriteWordPerfect(Path.Combine(TestEnvironment.NewTempDir(), "one.wpd"), "First entry"), "one.wpd");
-        var scanner = new DirectoryScanner(Product);
-        var entries = scanner.GetSelectedFiles((await scanner.ScanArchiveFileAsync(zip, null, CancellationToken.None, false))!).ToList();
-
-        async Task<(ConversionResult Result, IReadOnlyList<string> Zips)> Run(OutputFormat format, ConflictResolution rule)
-        {
-            var service = new ConversionService(Product) { LookInsideArchives = true, ArchiveOutputAsZip = true };
-            service.ApplyArchiveOutputPlan(OutputMode.InPlaceAlongside);
-            var result = await service.ConvertParallelAsync(entries, [format], OutputMode.InPlaceAlongside,
-                null, dir, true, rule, null, CancellationToken.None, null, false);
-            return (result, await service.FinalizeArchivesAsync());
-        }
+        Task<(ConversionResult Result, IReadOnlyList<string> Zips)> Run(OutputFormat format, ConflictResolution rule) =>
+            ConvertArchiveAsync(zip, asZip: true, format, rule);
         string[] Names(string path)
         {
             using var packed = ZipFile.OpenRead(path);
@@ -277,6 +260,19 @@ public class ConversionServiceTests
         var outputs = Directory.GetFiles(dir, "*.txt");
         Assert.InRange(outputs.Length, 1, 5);
         Assert.All(outputs, o => Assert.Contains("Text of file", File.ReadAllText(o)));
+    }
+
+    /// <summary>One run over an archive's entries beside it, as the main window hands them over (extracted by the scanner), then packing.</summary>
+    private static async Task<(ConversionResult Result, IReadOnlyList<string> Zips)> ConvertArchiveAsync(string zip, bool asZip,
+        OutputFormat format, ConflictResolution rule)
+    {
+        var scanner = new DirectoryScanner(Product);
+        var entries = scanner.GetSelectedFiles((await scanner.ScanArchiveFileAsync(zip, null, CancellationToken.None, false))!).ToList();
+        var service = new ConversionService(Product) { LookInsideArchives = true, ArchiveOutputAsZip = asZip };
+        service.ApplyArchiveOutputPlan(OutputMode.InPlaceAlongside);
+        var result = await service.ConvertParallelAsync(entries, [format], OutputMode.InPlaceAlongside,
+            null, Path.GetDirectoryName(zip), true, rule, null, CancellationToken.None, null, false);
+        return (result, await service.FinalizeArchivesAsync());
     }
 
     /// <summary>A minimal WordPerfect 5.1 document: the 16-byte prefix, then the text.</summary>
