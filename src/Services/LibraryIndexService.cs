@@ -13,6 +13,7 @@ internal sealed class LibraryIndexService : IDisposable
 {
     private readonly object _gate = new();
     private SqliteConnection? _connection;
+    private SqliteConnection? _building;
 
     public string? SqliteVersion { get; private set; }
     public int DocumentCount { get; private set; }
@@ -72,10 +73,11 @@ internal sealed class LibraryIndexService : IDisposable
 
             var connection = new SqliteConnection(builder.ToString());
             connection.Open();
-            // The connection is published before the table exists, so a concurrent Search during a
-            // rebuild can run against an incomplete index and see partial or no results.
+            // The connection is published only once the index is committed, so a Search during a
+            // rebuild finds no index instead of a partial one; until then DisposeConnection still
+            // closes it if the rebuild fails or is cancelled.
             lock (_gate)
-                _connection = connection;
+                _building = connection;
 
             using (var pragma = connection.CreateCommand())
             {
@@ -186,6 +188,8 @@ internal sealed class LibraryIndexService : IDisposable
             }
 
             tx.Commit();
+            lock (_gate)
+                (_connection, _building) = (connection, null);
             progress?.Report(new LibraryLoadProgress(
                 "Indexing",
                 $"Indexed {IndexedCount:N0} text document(s) of {files.Count:N0}",
@@ -642,6 +646,7 @@ internal sealed class LibraryIndexService : IDisposable
                 // Dispose errors are ignored so the field is always cleared and a rebuild can
                 // proceed.
                 _connection?.Dispose();
+                _building?.Dispose();
             }
             catch
             {
@@ -649,6 +654,7 @@ internal sealed class LibraryIndexService : IDisposable
             }
 
             _connection = null;
+            _building = null;
         }
     }
 

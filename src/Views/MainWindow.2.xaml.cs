@@ -204,14 +204,20 @@ public partial class MainWindow : Window
 
         var formats = settings.Formats;
         // An empty format list leaves the current format checkboxes untouched rather than clearing
-        // them all.
+        // them all. The handlers are held off while the boxes change one by one, or unchecking the
+        // last box would check it again.
         if (formats.Count > 0)
         {
+            _suppressFormatCheck = true;
             FormatSmart.IsChecked = formats.Contains("Auto");
             FormatPdf.IsChecked = formats.Contains("Pdf");
             FormatHtml.IsChecked = formats.Contains("Html");
             FormatMarkdown.IsChecked = formats.Contains("Markdown");
+            _suppressFormatCheck = false;
             EnsureAtLeastOneFormatSelected();
+            UpdateFormatLabel();
+            UpdateSmartImagePanel();
+            RefreshOutputPlan();
         }
     }
 
@@ -352,10 +358,12 @@ public partial class MainWindow : Window
             // Empty and whitespace-only entries are dropped. A value like "," gives no names and
             // falls back to Auto.
             var formatNames = savedFormats.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            _suppressFormatCheck = true;
             FormatSmart.IsChecked = formatNames.Contains("Auto");
             FormatPdf.IsChecked = formatNames.Contains("Pdf");
             FormatHtml.IsChecked = formatNames.Contains("Html");
             FormatMarkdown.IsChecked = formatNames.Contains("Markdown");
+            _suppressFormatCheck = false;
             if (!formatNames.Any())
             {
                 FormatSmart.IsChecked = true;
@@ -366,6 +374,8 @@ public partial class MainWindow : Window
             FormatSmart.IsChecked = true;
         }
         EnsureAtLeastOneFormatSelected();
+        UpdateFormatLabel();
+        UpdateSmartImagePanel();
 
         SmartDocFormatCombo.SelectedIndex = Settings.Default.SmartDocumentTarget?.ToLowerInvariant() switch
         {

@@ -241,9 +241,9 @@ public partial class MainWindow : Window
 
         _conversionService.LibraryIndexPreferredRoot = App.ResolveLibraryIndexRoot(outputDir, _rootFolder?.FullPath ?? rootPath);
 
-        // A fresh run always writes a new checkpoint before any file is touched, so a crash
-        // mid-run can be resumed.
-        if (!isResume)
+        // A fresh conversion writes a new checkpoint before any file is touched, so a crash
+        // mid-run can be resumed. A metadata-only run converts nothing, so it leaves none to resume.
+        if (!isResume && !metadataOnly)
         {
             var selectedFormatNames = formats.Select(GetFormatDisplayName).ToList();
             _conversionCheckpoint = ConversionCheckpointService.Create(

@@ -279,10 +279,7 @@ public partial class MainWindow : Window
             {
                 // The marker is cleared only if it still points at this snapshot, so a save
                 // started later for a different checkpoint keeps its marker.
-                if (ReferenceEquals(_checkpointSaveInFlight, snapshot))
-                {
-                    _checkpointSaveInFlight = null;
-                }
+                System.Threading.Interlocked.CompareExchange(ref _checkpointSaveInFlight, null, snapshot);
             }
         });
     }
@@ -765,9 +762,9 @@ public partial class MainWindow : Window
             return;
         }
 
-        await ProcessDroppedPathsAsync(paths);
-        // Handled is set only after the dropped paths have been processed.
+        // Handled must be set before the await: the drop event has finished routing once it yields.
         e.Handled = true;
+        await ProcessDroppedPathsAsync(paths);
     }
 
     private void ResetDropZoneVisual()

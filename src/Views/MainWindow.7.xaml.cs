@@ -233,8 +233,7 @@ namespace LegacyConverter.App.Views
             ConvertButton.IsEnabled = false;
             FileTreeView.Items.Clear();
             // Extraction roots that exist before this load are snapshotted and retired only after
-            // a new root is set. When nothing is found, the early return keeps them, and the old
-            // tree's extracts stay available.
+            // a new root is set. When nothing is found, the early return keeps them on disk.
             var previousExtracts = ArchiveExtractor.SnapshotExtractRoots();
             var folderInfos = new List<WpdFolderInfo>();
             var (looseFilePaths, archiveFolders) = await SplitArchivesAsync(wpdFiles);
@@ -284,8 +283,9 @@ namespace LegacyConverter.App.Views
             }
             if (folderInfos.Count == 0)
             {
-                // Only the summary text is reset here; _rootFolder keeps its previous value even
-                // though the tree view was cleared.
+                // The tree was cleared above, so the old root goes too, as when a folder scan finds
+                // nothing; its extracts stay on disk.
+                _rootFolder = null;
                 UpdateSourceFileCount(0);
                 FileCountText.Text = Strings.Main_NoFilesFound;
                 SetIdleStatus(Strings.Main_Ready);
@@ -389,9 +389,9 @@ namespace LegacyConverter.App.Views
                 {
                     var minDate = dates.Min();
                     var maxDate = dates.Max();
-                    // Within one year only the earliest month is shown, so Mar 2019 to Nov 2019
-                    // reads "Mar 2019"; across years it reads "Mar 2018 – Nov 2019".
-                    PreviewDateRange.Text = minDate.Year == maxDate.Year
+                    // Within one month only that month is shown, so Mar 2019 to Nov 2019 reads
+                    // "Mar 2019 – Nov 2019".
+                    PreviewDateRange.Text = minDate.Year == maxDate.Year && minDate.Month == maxDate.Month
                         ? minDate.ToString("MMM yyyy")
                         : $"{minDate:MMM yyyy} – {maxDate:MMM yyyy}";
                 }

@@ -28,12 +28,12 @@ public partial class MainWindow
         var cb = new CheckBox
         {
             IsChecked = checkState,
-            IsThreeState = true,
+            IsThreeState = false,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 6, 1)
         };
-        // Only Checked and Unchecked are handled. When a user click moves the box to
-        // indeterminate, neither event fires and the row's files keep their selection.
+        // Only the summary above sets indeterminate; a click moves a checked or mixed box to
+        // unchecked and an unchecked box to checked, so Checked and Unchecked cover every click.
         cb.Checked += (_, _) => OnOutputPlanTypeToggled(row, true);
         cb.Unchecked += (_, _) => OnOutputPlanTypeToggled(row, false);
 

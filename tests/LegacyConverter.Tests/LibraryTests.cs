@@ -26,7 +26,12 @@ public class LibraryTests
         using var index = new LibraryIndexService();
         // As after a run and again when the library window opens: each document stays one hit.
         await index.RebuildAsync(lib);
-        await index.RebuildAsync(lib);
+        // A search while the index is being rebuilt finds nothing, not a part of it; once it reports
+        // ready, the new index answers.
+        var searchesDuringRebuild = new List<int>();
+        await index.RebuildAsync(lib, new InlineProgress(_ => searchesDuringRebuild.Add(index.Search("aardvark").Count)));
+        Assert.Equal(1, searchesDuringRebuild[^1]);
+        Assert.All(searchesDuringRebuild.SkipLast(1), count => Assert.Equal(0, count));
 
         Assert.Contains("aardvark", Assert.Single(index.Search("aardvark")).Snippet);
         Assert.Equal("page.html", Assert.Single(index.Search("xylophone")).RelativePath);
@@ -164,6 +169,12 @@ public class LibraryTests
     {
         var result = await ProcessRunner.RunAsync("ffmpeg", ["-hide_banner", "-y", .. args], TimeSpan.FromMinutes(1));
         Assert.True(result.ExitCode == 0, result.StdErr);
+    }
+
+    /// <summary>Reports on the indexing thread itself, as a search from another thread would meet the index mid-build.</summary>
+    private sealed class InlineProgress(Action<LibraryLoadProgress> report) : IProgress<LibraryLoadProgress>
+    {
+        public void Report(LibraryLoadProgress value) => report(value);
     }
 
     /// <summary>The smallest DOCX a reader needs: the package with word/document.xml.</summary>
