@@ -80,13 +80,13 @@ public partial class MainWindow : Window
       var mirrorPath = OutputPathTextBox?.Text?.Trim();
 
       // The export folder path is shown only when mirroring and a non-blank path has been entered.
-      if (outputMode == OutputMode.MirrorToFolder && !string.IsNullOrEmpty(mirrorPath))
+      if (outputMode == OutputMode.MirrorStructure && !string.IsNullOrEmpty(mirrorPath))
       {
          ArchiveOutputLocationText.Text = asZip
             ? $"Location: your export folder ({mirrorPath}). Each archive becomes <name>-converted.zip."
             : $"Location: your export folder ({mirrorPath}). Each archive gets a subfolder named after the archive file.";
       }
-      else if (outputMode == OutputMode.MirrorToFolder)
+      else if (outputMode == OutputMode.MirrorStructure)
       {
          ArchiveOutputLocationText.Text = asZip
             ? "Location: your export folder (choose a path above). Each archive becomes <name>-converted.zip."
@@ -385,7 +385,7 @@ public partial class MainWindow : Window
    {
       var formats = new List<OutputFormat>();
       if (FormatSmart?.IsChecked == true)
-         formats.Add(OutputFormat.Smart);
+         formats.Add(OutputFormat.Auto);
       if (FormatPdf?.IsChecked == true)
          formats.Add(OutputFormat.Pdf);
       if (FormatHtml?.IsChecked == true)
@@ -404,7 +404,7 @@ public partial class MainWindow : Window
       var formats = GetCheckedFormats();
       if (formats.Count == 0)
       {
-         formats.Add(OutputFormat.Smart);
+         formats.Add(OutputFormat.Auto);
       }
 
       return formats;
@@ -422,10 +422,10 @@ public partial class MainWindow : Window
    private OutputMode GetSelectedOutputMode()
    {
       // When no mode radio button is checked the default is next to the original.
-      if (ModeAlongside.IsChecked == true) return OutputMode.NextToOriginal;
-      if (ModeReplace.IsChecked == true) return OutputMode.ReplaceOriginal;
-      if (ModeMirror.IsChecked == true) return OutputMode.MirrorToFolder;
-      return OutputMode.NextToOriginal;
+      if (ModeAlongside.IsChecked == true) return OutputMode.InPlaceAlongside;
+      if (ModeReplace.IsChecked == true) return OutputMode.InPlaceReplace;
+      if (ModeMirror.IsChecked == true) return OutputMode.MirrorStructure;
+      return OutputMode.InPlaceAlongside;
    }
 
    private ConflictResolution GetSelectedConflictResolution()
@@ -434,6 +434,6 @@ public partial class MainWindow : Window
       if (ConflictSkip.IsChecked == true) return ConflictResolution.Skip;
       // Keeping both with a numbered name is the fallback whenever neither overwrite nor skip is
       // checked.
-      return ConflictResolution.KeepBothNumbered;
+      return ConflictResolution.AutoRename;
    }
 }

@@ -134,7 +134,7 @@ public partial class MainWindow : Window
         SaveCurrentSettings();
 
         var mode = GetSelectedOutputMode();
-        string? outputDir = mode == OutputMode.SeparateFolder ? OutputPathTextBox.Text : null;
+        string? outputDir = mode == OutputMode.MirrorStructure ? OutputPathTextBox.Text : null;
         // On resume the checkpoint's stored root wins over the folder currently shown, because
         // output paths and kept folder structure must match the original run.
         string? rootPath = isResume && _conversionCheckpoint != null && !string.IsNullOrEmpty(_conversionCheckpoint.Settings.RootFolderPath)
@@ -152,14 +152,14 @@ public partial class MainWindow : Window
             ScanDirectory(rootPath);
         }
 
-        if (mode == OutputMode.SeparateFolder && string.IsNullOrWhiteSpace(outputDir))
+        if (mode == OutputMode.MirrorStructure && string.IsNullOrWhiteSpace(outputDir))
         {
             StyledMessageBox.Show(Strings.Msg_OutputRequired, Strings.Msg_OutputRequiredTitle, MessageBoxButton.OK, MessageBoxImage.Warning, this);
             return;
         }
 
         // Confirm destructive operation
-        if (!isResume && mode == OutputMode.SameFolder)
+        if (!isResume && mode == OutputMode.InPlaceReplace)
         {
             var confirmResult = StyledMessageBox.Show(
                 $"WARNING: You have selected to replace original files.\n\n" +

@@ -414,8 +414,8 @@ namespace LegacyConverter.App.Views
             // With no format checked, the smart target is assumed, so matching files are still
             // deselected.
             if (enabled.Count == 0)
-                enabled.Add(OutputFormat.SmartDocument);
-            if (!enabled.Contains(OutputFormat.SmartDocument))
+                enabled.Add(OutputFormat.Auto);
+            if (!enabled.Contains(OutputFormat.Auto))
                 return;
             var allFiles = new List<WpdFileInfo>();
             CollectAllFiles(_rootFolder, allFiles);

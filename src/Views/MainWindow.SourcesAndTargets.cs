@@ -611,38 +611,38 @@ public partial class MainWindow
 	private OutputFormat GetSmartImageTarget() =>
 		SmartImageFormatCombo?.SelectedIndex switch
 		{
-			1 => OutputFormat.JPG,
-			2 => OutputFormat.TIFF,
-			3 => OutputFormat.PNG,
-			_ => OutputFormat.ORIGINAL
+			1 => OutputFormat.Jpg,
+			2 => OutputFormat.Tiff,
+			3 => OutputFormat.Png,
+			_ => OutputFormat.Original
 		};
 
 	private OutputFormat GetSmartDocumentTarget() =>
 		SmartDocFormatCombo?.SelectedIndex switch
 		{
-			1 => OutputFormat.PDF,
-			2 => OutputFormat.RTF,
-			3 => OutputFormat.TXT,
-			4 => OutputFormat.MD,
-			_ => OutputFormat.DOCX
+			1 => OutputFormat.Pdf,
+			2 => OutputFormat.Rtf,
+			3 => OutputFormat.Txt,
+			4 => OutputFormat.Markdown,
+			_ => OutputFormat.Docx
 		};
 
 	private OutputFormat GetSmartSpreadsheetTarget() =>
 		SmartSheetFormatCombo?.SelectedIndex switch
 		{
-			1 => OutputFormat.XLSX,
-			2 => OutputFormat.CSV,
-			3 => OutputFormat.TSV,
-			4 => OutputFormat.SQLITE,
-			_ => OutputFormat.XLS
+			1 => OutputFormat.Xlsx,
+			2 => OutputFormat.Csv,
+			3 => OutputFormat.Tsv,
+			4 => OutputFormat.Sqlite,
+			_ => OutputFormat.Xls
 		};
 
 	private OutputFormat GetSmartDatabaseTarget() =>
 		SmartDatabaseFormatCombo?.SelectedIndex switch
 		{
-			1 => OutputFormat.CSV,
-			2 => OutputFormat.SQLITE,
-			_ => OutputFormat.XLS
+			1 => OutputFormat.Csv,
+			2 => OutputFormat.Sqlite,
+			_ => OutputFormat.Xls
 		};
 
 	/// <summary>
@@ -660,21 +660,21 @@ public partial class MainWindow
 	private OutputFormat GetSmartVideoTarget() =>
 		SmartVideoFormatCombo?.SelectedIndex switch
 		{
-			1 => OutputFormat.MP4,
-			2 => OutputFormat.AVI,
-			3 => OutputFormat.MP3,
-			4 => OutputFormat.M4A,
-			_ => OutputFormat.WEBM
+			1 => OutputFormat.Mp4,
+			2 => OutputFormat.Avi,
+			3 => OutputFormat.Mp3,
+			4 => OutputFormat.M4a,
+			_ => OutputFormat.WebM
 		};
 
 	private OutputFormat GetSmartAudioTarget() =>
 		SmartAudioFormatCombo?.SelectedIndex switch
 		{
-			1 => OutputFormat.M4A,
-			2 => OutputFormat.FLAC,
-			3 => OutputFormat.WAV,
-			4 => OutputFormat.OGG,
-			_ => OutputFormat.MP3
+			1 => OutputFormat.M4a,
+			2 => OutputFormat.Flac,
+			3 => OutputFormat.Wav,
+			4 => OutputFormat.Ogg,
+			_ => OutputFormat.Mp3
 		};
 
 	private void SmartImageFormat_Changed(object sender, SelectionChangedEventArgs e)

@@ -205,7 +205,7 @@ public partial class OnboardingWizardWindow : Window
     private List<OutputFormat> GetSelectedFormats()
     {
         var formats = new List<OutputFormat>();
-        if (FormatSmart.IsChecked == true) formats.Add(OutputFormat.Smart);
+        if (FormatSmart.IsChecked == true) formats.Add(OutputFormat.Auto);
         if (FormatPdf.IsChecked == true) formats.Add(OutputFormat.Pdf);
         if (FormatHtml.IsChecked == true) formats.Add(OutputFormat.Html);
         if (FormatMarkdown.IsChecked == true) formats.Add(OutputFormat.Markdown);
@@ -277,14 +277,14 @@ public partial class OnboardingWizardWindow : Window
     /// </summary>
     private void Finish()
     {
-        var mode = OutputMode.Alongside;
+        var mode = OutputMode.InPlaceAlongside;
         if (ModeReplace.IsChecked == true)
-            mode = OutputMode.Replace;
+            mode = OutputMode.InPlaceReplace;
         else if (ModeMirror.IsChecked == true)
-            mode = OutputMode.OutputTree;
+            mode = OutputMode.MirrorStructure;
 
         // Copying into an output folder needs a target; the other modes accept an empty path.
-        if (mode == OutputMode.OutputTree && string.IsNullOrWhiteSpace(OutputPathTextBox.Text))
+        if (mode == OutputMode.MirrorStructure && string.IsNullOrWhiteSpace(OutputPathTextBox.Text))
         {
             StyledMessageBox.Show(
                 Strings.Msg_OutputRequired,
@@ -300,7 +300,7 @@ public partial class OnboardingWizardWindow : Window
         Answers.Formats.AddRange(GetSelectedFormats());
         // Smart is the default when no format is selected, so Formats is never empty after Finish.
         if (Answers.Formats.Count == 0)
-            Answers.Formats.Add(OutputFormat.Smart);
+            Answers.Formats.Add(OutputFormat.Auto);
         Answers.OutputMode = mode;
         // Stored trimmed, or as null when blank, whatever the output mode.
         Answers.OutputDirectory = string.IsNullOrWhiteSpace(OutputPathTextBox.Text)

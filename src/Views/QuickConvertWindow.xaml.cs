@@ -245,13 +245,13 @@ public partial class QuickConvertWindow : Window
     private List<OutputFormat> GetSelectedFormats()
     {
         var formats = new List<OutputFormat>();
-        if (FormatXlsx?.IsChecked == true) formats.Add(OutputFormat.XLSX);
-        if (FormatPdf?.IsChecked == true) formats.Add(OutputFormat.PDF);
-        if (FormatHtml?.IsChecked == true) formats.Add(OutputFormat.HTML);
+        if (FormatXlsx?.IsChecked == true) formats.Add(OutputFormat.Xlsx);
+        if (FormatPdf?.IsChecked == true) formats.Add(OutputFormat.Pdf);
+        if (FormatHtml?.IsChecked == true) formats.Add(OutputFormat.Html);
         if (FormatMarkdown?.IsChecked == true) formats.Add(OutputFormat.Markdown);
-        if (FormatCsv?.IsChecked == true) formats.Add(OutputFormat.CSV);
-        if (FormatXls?.IsChecked == true) formats.Add(OutputFormat.XLS);
-        if (FormatSqlite?.IsChecked == true) formats.Add(OutputFormat.SQLite);
+        if (FormatCsv?.IsChecked == true) formats.Add(OutputFormat.Csv);
+        if (FormatXls?.IsChecked == true) formats.Add(OutputFormat.Xls);
+        if (FormatSqlite?.IsChecked == true) formats.Add(OutputFormat.Sqlite);
         return formats;
     }
 
@@ -420,8 +420,8 @@ public partial class QuickConvertWindow : Window
                 var sameAsSource = _outputDir is null
                     || string.Equals(Path.GetFullPath(_outputDir), Path.GetFullPath(effectiveRoot), StringComparison.OrdinalIgnoreCase);
                 var outputMode = sameAsSource
-                    ? OutputMode.Alongside
-                    : OutputMode.SeparateFolder;
+                    ? OutputMode.InPlaceAlongside
+                    : OutputMode.MirrorStructure;
                 var outDir = sameAsSource ? null : _outputDir;
 
                 _conversionService!.LibraryIndexPreferredRoot = App.ResolveLibraryIndexRoot(

@@ -244,7 +244,7 @@ public partial class WatchFolderWindow : Window
         var formats = GetSelectedFormats();
         // Whitespace-only output text means the same folder as the input.
         var outputDir = string.IsNullOrWhiteSpace(OutputPathBox.Text) ? null : OutputPathBox.Text.Trim();
-        var mode = outputDir != null ? OutputMode.CustomFolder : OutputMode.SameAsInput;
+        var mode = outputDir != null ? OutputMode.MirrorStructure : OutputMode.InPlaceAlongside;
         var stopwatch = Stopwatch.StartNew();
         var aggregated = new ConversionResult();
         var completedFormats = new List<string>();

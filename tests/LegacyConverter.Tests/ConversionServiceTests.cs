@@ -112,7 +112,7 @@ public class ConversionServiceTests
         File.WriteAllBytes(docx, [0x50, 0x4B, 0x05, 0x06, .. new byte[18]]);
         var service = new ConversionService(Product) { SmartDocumentTarget = OutputFormat.Docx };
 
-        var result = await service.ConvertParallelAsync([Info(doc, dir), Info(docx, dir)], OutputFormat.Smart,
+        var result = await service.ConvertParallelAsync([Info(doc, dir), Info(docx, dir)], OutputFormat.Auto,
             OutputMode.InPlaceAlongside, rootPath: dir);
 
         Assert.Equal(doc, Assert.Single(result.SuccessfulFiles).SourceFile.FullPath);

@@ -8,9 +8,9 @@ public class CoreModelTests
     [Fact]
     public void PersistedEnumNamesAreTheCanonicalOnes()
     {
-        Assert.Equal("Auto", OutputFormat.Smart.ToString());
-        Assert.Equal("InPlaceAlongside", OutputMode.NextToOriginal.ToString());
-        Assert.Equal("AutoRename", ConflictResolution.KeepBothNumbered.ToString());
+        Assert.Equal("Auto", OutputFormat.Auto.ToString());
+        Assert.Equal("InPlaceAlongside", OutputMode.InPlaceAlongside.ToString());
+        Assert.Equal("AutoRename", ConflictResolution.AutoRename.ToString());
         Assert.Equal("Expired", LicenseState.TrialExpired.ToString());
     }
 }
