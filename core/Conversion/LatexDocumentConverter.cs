@@ -1,6 +1,6 @@
 namespace WpdConverter.Core.Conversion;
 
-// Detection of TeX projects (owner: scanning, issues 2 and 3).
+// Detection of TeX projects, used by scanning.
 public static partial class LatexDocumentConverter
 {
     // \documentclass sits in the preamble; a main file's first 64 KB always hold it.
