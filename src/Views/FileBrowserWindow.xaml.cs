@@ -17,7 +17,6 @@ public partial class FileBrowserWindow : Window
     private readonly string? _initialPath;
     private readonly bool _detectByContent;
     private readonly bool _lookInsideArchives;
-    private string? _currentFolderPath;
     private CancellationTokenSource? _panelLoadCts;
     private int _panelLoadGeneration;
 
@@ -136,11 +135,11 @@ public partial class FileBrowserWindow : Window
             item.Items[0] is TreeViewItem child &&
             IsLoadingPlaceholder(child))
         {
-            LoadSubfoldersAsync(item, path);
+            StartLoadingSubfolders(item, path);
         }
     }
 
-    private void LoadSubfoldersAsync(TreeViewItem parent, string path)
+    private void StartLoadingSubfolders(TreeViewItem parent, string path)
     {
         _ = LoadSubfoldersCoreAsync(parent, path);
     }
@@ -251,7 +250,6 @@ public partial class FileBrowserWindow : Window
         if (e.NewValue is not TreeViewItem item) return;
         if (item.Tag is not string path) return;
 
-        _currentFolderPath = path;
         LoadFileList(path);
     }
 

@@ -99,9 +99,7 @@ public partial class OnboardingWizardWindow : Window
 
     private void BrowseFolder_Click(object sender, RoutedEventArgs e)
     {
-        // CurrentSourceDirectory can return null here; the null-forgiving operator only silences
-        // the warning.
-        var dlg = new FolderBrowserWindow(CurrentSourceDirectory()!)
+        var dlg = new FolderBrowserWindow(CurrentSourceDirectory())
         {
             Owner = this,
             IncludeSubfolders = IncludeSubfoldersCheckBox.IsChecked == true,

@@ -13,7 +13,7 @@ public partial class QuickConvertWindow : Window
 {
     private readonly List<string> _inputPaths = new();
     private bool _hasDirectory;
-    private ConversionService? _conversionService = new(App.Product);
+    private readonly ConversionService _conversionService = new(App.Product);
     private CancellationTokenSource? _cts;
     private string? _outputDir;
     private bool _suppressFormatCheck;
@@ -24,8 +24,8 @@ public partial class QuickConvertWindow : Window
         App.HookTitleBarTheme(this);
 
         // Queue a background library index pass for each converted output.
-        _conversionService!.OnConvertedOutputReady = (xlsxPath, preferredRoot) =>
-            App.TryEnqueueLibraryIndex(xlsxPath, preferredRoot);
+        _conversionService.OnConvertedOutputReady = (path, preferredRoot) =>
+            App.TryEnqueueLibraryIndex(path, preferredRoot);
 
         AddPathInternal(inputPath);
 
@@ -113,8 +113,7 @@ public partial class QuickConvertWindow : Window
             // Single file
             var path = _inputPaths[0];
             FileNameText.Text = Path.GetFileName(path);
-            var size = IWorkFormats.GetContentLength(path);
-            FileInfoText.Text = FormatSize(size);
+            FileInfoText.Text = FormatSize(IWorkFormats.GetContentLength(path));
         }
         else if (_inputPaths.Count == 1 && _hasDirectory)
         {
@@ -279,7 +278,7 @@ public partial class QuickConvertWindow : Window
 
         // Save format selection and output dir for next time
         var formatNames = formats.Select(f => f.ToString()).ToList();
-        // Names come from the enum's ToString (for example "XLSX", "Markdown", "SQLite").
+        // Names come from the enum's ToString (for example "Xlsx", "Markdown", "Sqlite").
         // LoadSavedFormats lowercases them before matching, so they round-trip.
         Settings.Default.LastOutputFormats = string.Join(",", formatNames);
         if (!string.IsNullOrEmpty(_outputDir))
@@ -307,9 +306,9 @@ public partial class QuickConvertWindow : Window
         CancelButton.Visibility = Visibility.Visible;
 
         // Initialize LibreOffice
-        var lo = await _conversionService!.InitializeAsync();
+        var initialized = await _conversionService.InitializeAsync();
         // On failure the UI returns to its idle state so Convert can be tried again.
-        if (!lo)
+        if (!initialized)
         {
             ProgressPanel.Visibility = Visibility.Collapsed;
             ConvertButton.IsEnabled = true;
@@ -413,28 +412,27 @@ public partial class QuickConvertWindow : Window
                 });
 
                 // Use output folder if specified, otherwise output alongside source files
-                var effectiveRoot = rootPath;
                 // Paths are compared in full form and ignoring case. When the output folder is the
                 // root, files are written alongside their sources and no output directory is
                 // passed on.
                 var sameAsSource = _outputDir is null
-                    || string.Equals(Path.GetFullPath(_outputDir), Path.GetFullPath(effectiveRoot), StringComparison.OrdinalIgnoreCase);
+                    || string.Equals(Path.GetFullPath(_outputDir), Path.GetFullPath(rootPath), StringComparison.OrdinalIgnoreCase);
                 var outputMode = sameAsSource
                     ? OutputMode.InPlaceAlongside
                     : OutputMode.MirrorStructure;
                 var outDir = sameAsSource ? null : _outputDir;
 
-                _conversionService!.LibraryIndexPreferredRoot = App.ResolveLibraryIndexRoot(
+                _conversionService.LibraryIndexPreferredRoot = App.ResolveLibraryIndexRoot(
                     outDir,
                     rootPath);
 
                 // Use user's saved extraction settings
-                _conversionService!.ExtractTextFromImages = Settings.Default.ExtractTextFromImages;
-                _conversionService!.ConvertToSrgb = Settings.Default.ConvertToSrgb;
-                _conversionService!.ExtractTextFromSpeech = Settings.Default.ExtractTextFromSpeech;
-                _conversionService!.ExtractEmbeddedSubtitles = Settings.Default.ExtractEmbeddedSubtitles;
+                _conversionService.ExtractTextFromImages = Settings.Default.ExtractTextFromImages;
+                _conversionService.ConvertToSrgb = Settings.Default.ConvertToSrgb;
+                _conversionService.ExtractTextFromSpeech = Settings.Default.ExtractTextFromSpeech;
+                _conversionService.ExtractEmbeddedSubtitles = Settings.Default.ExtractEmbeddedSubtitles;
 
-                var result = await _conversionService!.ConvertParallelAsync(
+                var result = await _conversionService.ConvertParallelAsync(
                     files,
                     format,
                     outputMode,

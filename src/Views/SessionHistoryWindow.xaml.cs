@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace LegacyConverter.App.Views;
 
 /// <summary>
-/// 세션 표시 모델
+/// Display row for one past conversion session.
 /// </summary>
 public class SessionViewModel
 {
