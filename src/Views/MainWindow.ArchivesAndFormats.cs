@@ -353,7 +353,7 @@ public partial class MainWindow : Window
 
    private void PersistOutputFormats()
    {
-      // Saved as a comma-separated list of enum names, for example "Smart,Pdf".
+      // Saved as a comma-separated list of enum names, for example "Auto,Pdf".
       Settings.Default.LastOutputFormats = string.Join(",", GetSelectedFormats().Select(f => f.ToString()));
       Settings.Default.Save();
    }

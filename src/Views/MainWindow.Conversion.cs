@@ -58,7 +58,6 @@ public partial class MainWindow : Window
             selectedFiles = await ExpandArchivesInSelectionAsync(selectedFiles);
         }
 
-        // Get selected formats BEFORE multi-format confirmation
         var formats = GetSelectedFormats();
 
         // Check if user selected zero formats
@@ -220,7 +219,7 @@ public partial class MainWindow : Window
 
         var stopwatch = Stopwatch.StartNew();
 
-        // Set image target (PNG vs WebP for Auto mode)
+        // Smart (Auto) targets for each file family
         _conversionService.SmartImageTarget = GetSmartImageTarget();
         _conversionService.SmartDocumentTarget = GetSmartDocumentTarget();
         _conversionService.SmartSpreadsheetTarget = GetSmartSpreadsheetTarget();
@@ -300,16 +299,6 @@ public partial class MainWindow : Window
             }
             else
             {
-            // Calculate total input size (files are the same across format passes)
-            long totalInputSize = 0;
-            foreach (var fi in selectedFiles)
-            {
-                // A file that vanished or cannot be read adds nothing to the size total instead of
-                // aborting the run.
-                try { if (File.Exists(fi.FullPath)) totalInputSize += new FileInfo(fi.FullPath).Length; }
-                catch { }
-            }
-
             // Prepare progress reporting
             var formatsThisRun = formats.Skip(startFormatIndex).ToList();
 

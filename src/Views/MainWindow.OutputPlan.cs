@@ -48,7 +48,7 @@ public partial class MainWindow
 
         var stack = new StackPanel
         {
-            Orientation = System.Windows.Controls.Orientation.Horizontal,
+            Orientation = Orientation.Horizontal,
             Margin = new Thickness(0, 0, 8, 3)
         };
         stack.Children.Add(cb);
@@ -125,12 +125,12 @@ public partial class MainWindow
 
     private static void SyncFolderTreeItemCheckboxes(TreeViewItem item)
     {
-        if (item.Tag is WpdFileInfo)
+        if (item.Tag is WpdFileInfo file)
         {
             // Only a header laid out as a StackPanel with a CheckBox first is updated. Other leaf
             // headers are left as they are.
             if (item.Header is StackPanel sp && sp.Children.Count > 0 && sp.Children[0] is CheckBox cb)
-                cb.IsChecked = ((WpdFileInfo)item.Tag).IsSelected;
+                cb.IsChecked = file.IsSelected;
         }
 
         foreach (var child in item.Items.OfType<TreeViewItem>())
@@ -150,7 +150,7 @@ public partial class MainWindow
         line.SetResourceReference(TextBlock.ForegroundProperty, muted ? "TextMutedBrush" : "TextSecondaryBrush");
         return line;
     }
-    private void OutputPlanToggle_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    private void OutputPlanToggle_Click(object sender, MouseButtonEventArgs e)
     {
         _outputPlanExpanded = !_outputPlanExpanded;
         RefreshOutputPlan(null);
@@ -169,7 +169,7 @@ public partial class MainWindow
             OutputPlanList.Columns = cols;
     }
 
-    private void OutputPlanScroll_SizeChanged(object sender, System.Windows.SizeChangedEventArgs e) =>
+    private void OutputPlanScroll_SizeChanged(object sender, SizeChangedEventArgs e) =>
         UpdateOutputPlanColumns();
 
     private (List<OutputPlanTypeRow> TypeRows, List<string> ConversionRows) BuildOutputPlan(List<WpdFileInfo> files)
@@ -242,11 +242,11 @@ public partial class MainWindow
 
         // The row label uses the first convertible file's target, so the label only fits the whole
         // row when every file in the group resolves to the same target.
-        var targetFor = ResolveSmartTargetForFile(convertible[0].FullPath);
+        var smartTarget = ResolveSmartTargetForFile(convertible[0].FullPath);
         typeRows.Add(new OutputPlanTypeRow
         {
             Files = convertible,
-            LineText = $"{convertible.Count} {sourceLabel} → {convertible.Count} {OutputFormatLabel(targetFor)}"
+            LineText = $"{convertible.Count} {sourceLabel} → {convertible.Count} {OutputFormatLabel(smartTarget)}"
         });
     }
 

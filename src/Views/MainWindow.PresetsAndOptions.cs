@@ -146,7 +146,7 @@ namespace LegacyConverter.App.Views
             new WatchFolderWindow { Owner = this }.Show();
         }
 
-        private void Logo_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        private void Logo_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             var dlg = new EasterEggWindow { Owner = this };
             dlg.ShowDialog();

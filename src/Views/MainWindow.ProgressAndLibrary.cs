@@ -470,7 +470,7 @@ public partial class MainWindow : Window
         // Resetting the cached layout forces ApplyLibraryRecentsLayout to rebuild, even if the new
         // list happens to match the old counts.
         _libraryRecentColumns = -1;
-        _libraryRecentVisible = -1;
+        _libraryRecentVisibleCount = -1;
 
         bool any = _libraryRecentRows.Count > 0;
         LibraryRecentsEmpty.Visibility = any ? Visibility.Collapsed : Visibility.Visible;
@@ -516,13 +516,13 @@ public partial class MainWindow : Window
 
         // SizeChanged fires often while resizing, so the items panel is rebuilt only when the
         // column or chip count actually changes.
-        if (gridColumns == _libraryRecentColumns && visibleCount == _libraryRecentVisible)
+        if (gridColumns == _libraryRecentColumns && visibleCount == _libraryRecentVisibleCount)
         {
             return;
         }
 
         _libraryRecentColumns = gridColumns;
-        _libraryRecentVisible = visibleCount;
+        _libraryRecentVisibleCount = visibleCount;
         LibraryRecentsList.Height = 52;
         // Only as many recents as fit in the single row are bound. The rest of the up-to-32 list
         // stays hidden until the width allows more.
@@ -530,7 +530,7 @@ public partial class MainWindow : Window
 
         // The panel template is built in code because its column count depends on the current
         // width.
-        var panelFactory = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.Primitives.UniformGrid));
+        var panelFactory = new FrameworkElementFactory(typeof(System.Windows.Controls.Primitives.UniformGrid));
         panelFactory.SetValue(System.Windows.Controls.Primitives.UniformGrid.RowsProperty, maxRows);
         panelFactory.SetValue(System.Windows.Controls.Primitives.UniformGrid.ColumnsProperty, gridColumns);
         LibraryRecentsList.ItemsPanel = new ItemsPanelTemplate(panelFactory);
@@ -715,7 +715,7 @@ public partial class MainWindow : Window
             FilePreviewPanel.Visibility = Visibility.Collapsed;
             DropZoneDefault.Visibility = Visibility.Visible;
             DropZone.BorderBrush = (Brush)FindResource("AccentBrush");
-            DropZoneIcon.Data = System.Windows.Media.Geometry.Parse("M5,20H19V18H5M19,9H15V3H9V9H5L12,16L19,9Z");
+            DropZoneIcon.Data = Geometry.Parse("M5,20H19V18H5M19,9H15V3H9V9H5L12,16L19,9Z");
             DropZoneIcon.Fill = (Brush)FindResource("AccentBrush");
             DropZoneText.Text = Strings.Status_DropToAdd;
             e.Effects = DragDropEffects.Copy;
@@ -773,7 +773,7 @@ public partial class MainWindow : Window
         // zone following the theme.
         DropZone.SetResourceReference(Border.BackgroundProperty, "SurfaceBrush");
         DropZone.SetResourceReference(Border.BorderBrushProperty, "BorderBrush");
-        DropZoneIcon.Data = System.Windows.Media.Geometry.Parse("M10,4H4C2.89,4 2,4.89 2,6V18A2,2 0 0,0 4,20H20A2,2 0 0,0 22,18V8C22,6.89 21.1,6 20,6H12L10,4Z");
+        DropZoneIcon.Data = Geometry.Parse("M10,4H4C2.89,4 2,4.89 2,6V18A2,2 0 0,0 4,20H20A2,2 0 0,0 22,18V8C22,6.89 21.1,6 20,6H12L10,4Z");
         DropZoneIcon.SetResourceReference(Shape.FillProperty, "TextSecondaryBrush");
         DropZoneText.Text = Strings.Main_DragAndDrop;
 

@@ -372,8 +372,7 @@ namespace LegacyConverter.App.Views
             DropZoneDefault.Visibility = Visibility.Collapsed;
             FilePreviewPanel.Visibility = Visibility.Visible;
             var selectedFiles = allFiles.Where(f => f.IsSelected).ToList();
-            var count = selectedFiles.Count;
-            PreviewFileCount.Text = count.ToString();
+            PreviewFileCount.Text = selectedFiles.Count.ToString();
             var totalBytes = selectedFiles.Sum(f => f.FileSize);
             PreviewTotalSize.Text = FormatPreviewSize(totalBytes);
             try
@@ -428,7 +427,7 @@ namespace LegacyConverter.App.Views
                     file.IsSelected = false;
             }
         }
-        private void RefreshOutputPlan(List<WpdFileInfo>? selectedFiles = null)
+        private void RefreshOutputPlan(List<WpdFileInfo>? files = null)
         {
             // Returns silently while these plan elements are null.
             if (OutputPlanBox == null || OutputPlanList == null || OutputPlanUniversalList == null)
@@ -440,7 +439,7 @@ namespace LegacyConverter.App.Views
             // Rows are cleared before rebuilding; if the plan turns out empty, _outputPlanTypeRows
             // stays empty.
             _outputPlanTypeRows.Clear();
-            if (selectedFiles == null)
+            if (files == null)
             {
                 if (_rootFolder == null)
                 {
@@ -449,9 +448,9 @@ namespace LegacyConverter.App.Views
                 }
                 var discovered = new List<WpdFileInfo>();
                 CollectAllFiles(_rootFolder, discovered);
-                selectedFiles = discovered;
+                files = discovered;
             }
-            var (typeRows, universalTargets) = BuildOutputPlan(selectedFiles);
+            var (typeRows, universalTargets) = BuildOutputPlan(files);
             if (typeRows.Count == 0 && universalTargets.Count == 0)
             {
                 OutputPlanBox.Visibility = Visibility.Collapsed;
@@ -461,10 +460,10 @@ namespace LegacyConverter.App.Views
             UpdateOutputPlanColumns();
             // More than six type rows collapse to the first six. With nine rows the toggle reads
             // "+ 3 more file types".
-            var hasOverflow = typeRows.Count > 6;
+            var hasOverflow = typeRows.Count > OutputPlanTypeCap;
             var visibleSpecific = !hasOverflow || _outputPlanExpanded
-                ? (IEnumerable<OutputPlanTypeRow>)typeRows
-                : typeRows.Take(6);
+                ? typeRows
+                : typeRows.Take(OutputPlanTypeCap);
             // The flag marks checkbox changes made while rows are rebuilt; finally resets it even
             // if building a row throws.
             _updatingOutputPlanCheckboxes = true;
@@ -517,7 +516,7 @@ namespace LegacyConverter.App.Views
                 OutputPlanToggle.Visibility = Visibility.Visible;
                 OutputPlanToggle.Text = _outputPlanExpanded
                     ? "▴  Show fewer file types"
-                    : $"▾  + {typeRows.Count - 6} more file types";
+                    : $"▾  + {typeRows.Count - OutputPlanTypeCap} more file types";
             }
             else
             {

@@ -109,7 +109,7 @@ public partial class MainWindow : Window
 
     private List<RecentLibraryRow> _libraryRecentRows = [];
     private int _libraryRecentColumns = -1;
-    private int _libraryRecentVisible = -1;
+    private int _libraryRecentVisibleCount = -1;
     private DateTime _lastCheckpointSaveUtc = DateTime.MinValue;
 
     private readonly object _shellQueueGate = new();
@@ -300,7 +300,7 @@ public partial class MainWindow : Window
     {
         var accent = TryFindResource("AccentBrush") as Brush;
         var muted = TryFindResource("TextSecondaryBrush") as Brush ?? Brushes.Gray;
-        void Hi(Button? btn, bool on)
+        void Highlight(Button? btn, bool on)
         {
             if (btn == null) return;
             // If the accent resource is missing, the active button falls back to the muted look
@@ -309,9 +309,9 @@ public partial class MainWindow : Window
             btn.BorderThickness = new Thickness(on ? 1.5 : 1);
             btn.Foreground = on && accent != null ? accent : muted;
         }
-        Hi(BtnLayoutStacked, _layoutMode == LayoutKind.Stacked);
-        Hi(BtnLayoutColumns, _layoutMode == LayoutKind.Columns);
-        Hi(BtnLayoutSplit, _layoutMode == LayoutKind.Split);
+        Highlight(BtnLayoutStacked, _layoutMode == LayoutKind.Stacked);
+        Highlight(BtnLayoutColumns, _layoutMode == LayoutKind.Columns);
+        Highlight(BtnLayoutSplit, _layoutMode == LayoutKind.Split);
     }
 
     /// <summary>
