@@ -99,16 +99,16 @@ internal static class LanguageMenuLabels
 
         // Neutral cultures keep their full name; specific ones reduce to the ISO language, so
         // "fr-CA" becomes "fr".
-        var parent = culture.IsNeutralCulture ? culture.Name : culture.TwoLetterISOLanguageName;
+        var language = culture.IsNeutralCulture ? culture.Name : culture.TwoLetterISOLanguageName;
         // Bokmål, Nynorsk and generic Norwegian all share the single "nb" catalog entry.
-        if (parent.Equals("no", StringComparison.OrdinalIgnoreCase)
-            || parent.Equals("nn", StringComparison.OrdinalIgnoreCase)
+        if (language.Equals("no", StringComparison.OrdinalIgnoreCase)
+            || language.Equals("nn", StringComparison.OrdinalIgnoreCase)
             || culture.Name.StartsWith("nb-", StringComparison.OrdinalIgnoreCase)
             || culture.Name.StartsWith("nn-", StringComparison.OrdinalIgnoreCase)
             || culture.Name.StartsWith("no-", StringComparison.OrdinalIgnoreCase))
             return "nb";
 
-        return parent.ToLowerInvariant();
+        return language.ToLowerInvariant();
     }
 
     public static bool IsCurrent(string tag, string currentTag)

@@ -79,10 +79,10 @@ internal sealed class LibraryIndexService : IDisposable
             lock (_gate)
                 _building = connection;
 
-            using (var pragma = connection.CreateCommand())
+            using (var versionQuery = connection.CreateCommand())
             {
-                pragma.CommandText = "SELECT sqlite_version();";
-                SqliteVersion = Convert.ToString(pragma.ExecuteScalar());
+                versionQuery.CommandText = "SELECT sqlite_version();";
+                SqliteVersion = Convert.ToString(versionQuery.ExecuteScalar());
             }
 
             using (var probe = connection.CreateCommand())
@@ -469,10 +469,10 @@ internal sealed class LibraryIndexService : IDisposable
                 {
                     ct.ThrowIfCancellationRequested();
                     filesSeen++;
-                    string r;
+                    string relativePath;
                     try
                     {
-                        r = Path.GetRelativePath(root, file).Replace('\\', '/');
+                        relativePath = Path.GetRelativePath(root, file).Replace('\\', '/');
                     }
                     catch
                     {
@@ -481,7 +481,7 @@ internal sealed class LibraryIndexService : IDisposable
 
                     // Catches files inside hidden folders as well as hidden files, since any path
                     // segment starting with '.' is excluded.
-                    if (r.StartsWith('.') || r.Contains("/.", StringComparison.Ordinal))
+                    if (relativePath.StartsWith('.') || relativePath.Contains("/.", StringComparison.Ordinal))
                         continue;
 
                     var ext = Path.GetExtension(file);
@@ -493,7 +493,7 @@ internal sealed class LibraryIndexService : IDisposable
                                 "Scanning folders",
                                 $"{foldersVisited:N0} folder(s) · {filesSeen:N0} file(s) seen · {matchedFiles:N0} matched",
                                 null,
-                                "Skipping: " + r));
+                                "Skipping: " + relativePath));
                         }
 
                         continue;
@@ -510,7 +510,7 @@ internal sealed class LibraryIndexService : IDisposable
                     }
 
                     list.Add(new LibraryIndexDocument(
-                        r,
+                        relativePath,
                         file,
                         Path.GetFileNameWithoutExtension(file),
                         ext,
@@ -523,7 +523,7 @@ internal sealed class LibraryIndexService : IDisposable
                             "Scanning folders",
                             $"{foldersVisited:N0} folder(s) · {matchedFiles:N0} matched file(s)",
                             null,
-                            r));
+                            relativePath));
                     }
                 }
             }

@@ -147,12 +147,12 @@ public sealed class ConverterUiTour : IDisposable
         foreach (var (glyph, label) in new[] { ("📄 📄", _chrome.GraphicKeepBoth), ("📄 ➜ 📄", _chrome.GraphicReplace), ("📁 ➜ 📁", _chrome.GraphicKeepFolders) })
         {
             var cell = new StackPanel { Margin = new Thickness(4) };
-            var g = Text(glyph, "AccentBrush", 18);
-            g.HorizontalAlignment = HorizontalAlignment.Center;
-            var l = Text(label, "TextSecondaryBrush", 12);
-            l.TextAlignment = TextAlignment.Center;
-            cell.Children.Add(g);
-            cell.Children.Add(l);
+            var glyphText = Text(glyph, "AccentBrush", 18);
+            glyphText.HorizontalAlignment = HorizontalAlignment.Center;
+            var labelText = Text(label, "TextSecondaryBrush", 12);
+            labelText.TextAlignment = TextAlignment.Center;
+            cell.Children.Add(glyphText);
+            cell.Children.Add(labelText);
             row.Children.Add(cell);
         }
         return row;

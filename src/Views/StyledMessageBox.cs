@@ -28,7 +28,7 @@ public static class StyledMessageBox
             window.Owner = owner;
         window.SetResourceReference(Control.BackgroundProperty, "SurfaceBrush");
 
-        var glyph = icon switch
+        var (glyph, brushKey) = icon switch
         {
             MessageBoxImage.Error => ("✖", "ErrorBrush"),
             MessageBoxImage.Warning => ("⚠", "WarningBrush"),
@@ -36,8 +36,8 @@ public static class StyledMessageBox
             MessageBoxImage.Information => ("ℹ", "AccentBrush"),
             _ => ("", "AccentBrush"),
         };
-        var iconText = new TextBlock { Text = glyph.Item1, FontSize = 24, Margin = new Thickness(0, 0, 14, 0) };
-        iconText.SetResourceReference(TextBlock.ForegroundProperty, glyph.Item2);
+        var iconText = new TextBlock { Text = glyph, FontSize = 24, Margin = new Thickness(0, 0, 14, 0) };
+        iconText.SetResourceReference(TextBlock.ForegroundProperty, brushKey);
         var messageText = new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
         messageText.SetResourceReference(TextBlock.ForegroundProperty, "TextPrimaryBrush");
         var body = new DockPanel { Margin = new Thickness(0, 0, 0, 16) };
