@@ -14,10 +14,10 @@ public static class FormatRegistry
 
     private static Dictionary<string, FormatEntry> Build()
     {
-        var t = new Dictionary<string, FormatEntry>(StringComparer.OrdinalIgnoreCase);
+        var table = new Dictionary<string, FormatEntry>(StringComparer.OrdinalIgnoreCase);
         void Add(OutputFamily family, ConversionEngine engine, string label, params string[] exts)
         {
-            foreach (var e in exts) t[e] = new FormatEntry(family, engine, label);
+            foreach (var e in exts) table[e] = new FormatEntry(family, engine, label);
         }
 
         const ConversionEngine Lo = ConversionEngine.LibreOffice;
@@ -77,7 +77,7 @@ public static class FormatRegistry
             ".vob", ".asf", ".m4v", ".ogv", ".mkv", ".mp4", ".webm", ".dv", ".mts", ".m2ts");
         Add(OutputFamily.Audio, Ff, "Audio", ".wav", ".mp3", ".m4a", ".flac", ".ogg", ".wma", ".aif", ".aiff", ".au",
             ".ra", ".amr", ".ape", ".ac3", ".voc", ".oga");
-        return t;
+        return table;
     }
 
     private static FormatEntry? Lookup(string path)

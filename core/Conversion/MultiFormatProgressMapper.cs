@@ -267,16 +267,16 @@ public sealed class MultiFormatProgressMapper
 
         // Buckets outside the known label set are appended after the known ones, in dictionary
         // order.
-        foreach (KeyValuePair<string, int> qq in _passSizeQueued)
+        foreach (KeyValuePair<string, int> queued in _passSizeQueued)
         {
-            if (labels.Contains(qq.Key, StringComparer.Ordinal))
+            if (labels.Contains(queued.Key, StringComparer.Ordinal))
             {
                 continue;
             }
 
-            int priorDone = _priorSizeCompleted.GetValueOrDefault(qq.Key);
-            int passDone = _passSizeCompleted.GetValueOrDefault(qq.Key);
-            output.Add(new ConversionSizeBucketCount(qq.Key, priorDone + qq.Value, priorDone + passDone));
+            int priorDone = _priorSizeCompleted.GetValueOrDefault(queued.Key);
+            int passDone = _passSizeCompleted.GetValueOrDefault(queued.Key);
+            output.Add(new ConversionSizeBucketCount(queued.Key, priorDone + queued.Value, priorDone + passDone));
         }
 
         return output;

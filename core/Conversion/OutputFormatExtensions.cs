@@ -1,6 +1,6 @@
 namespace WpdConverter.Core.Conversion;
 
-public static partial class OutputFormatExtensions
+public static class OutputFormatExtensions
 {
     /// <summary>The file extension of a format, with its leading dot ("" for Auto, Skip and Original).</summary>
     public static string GetExtension(this OutputFormat format) => format switch

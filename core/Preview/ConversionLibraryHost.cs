@@ -55,7 +55,7 @@ public static class ConversionLibraryHost
         }
     }
 
-    public static void ClearRecentLibrary()
+    public static void ClearRecentLibraries()
     {
         lock (Gate)
             DataStore.Write(RecentsPath, new List<RecentLibraryEntry>());

@@ -368,7 +368,7 @@ public partial class MainWindow : Window
     private void ClearRecentLibraries_Click(object sender, RoutedEventArgs e)
     {
         App.EnsurePreviewConfigured();
-        ConversionLibraryHost.ClearRecentLibrary();
+        ConversionLibraryHost.ClearRecentLibraries();
         RefreshLibraryRecents();
     }
 

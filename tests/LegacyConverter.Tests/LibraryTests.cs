@@ -74,7 +74,7 @@ public class LibraryTests
     {
         var a = TestEnvironment.NewTempDir();
         var b = TestEnvironment.NewTempDir();
-        ConversionLibraryHost.ClearRecentLibrary();
+        ConversionLibraryHost.ClearRecentLibraries();
 
         ConversionLibraryHost.RecordLibrary(a, "Old name", 1);
         ConversionLibraryHost.RecordLibrary(b, null, 2);
@@ -87,7 +87,7 @@ public class LibraryTests
 
         ConversionLibraryHost.RemoveRecentLibrary(a);
         Assert.Equal([b], ConversionLibraryHost.GetRecentLibraries(32).Select(r => r.FolderPath));
-        ConversionLibraryHost.ClearRecentLibrary();
+        ConversionLibraryHost.ClearRecentLibraries();
         Assert.Empty(ConversionLibraryHost.GetRecentLibraries(32));
     }
 
