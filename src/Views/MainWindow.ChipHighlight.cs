@@ -8,9 +8,6 @@ using WpdConverter.Core.Conversion;
 
 namespace LegacyConverter.App.Views;
 
-/// <summary>
-/// Converter window.
-/// </summary>
 public partial class MainWindow : Window
 {
     private static void ApplyChipHighlight(Button? button, bool active, Brush? accent, Brush? muted)

@@ -20,9 +20,6 @@ using LegacyConverter.App.Localization;
 
 namespace LegacyConverter.App.Views;
 
-/// <summary>
-/// Interaction logic for MainWindow.xaml
-/// </summary>
 public partial class MainWindow : Window
 {
     // ==================== CONVERSION ====================
