@@ -374,8 +374,6 @@ public partial class MainWindow : Window
             FormatSmart.IsChecked = true;
         }
         EnsureAtLeastOneFormatSelected();
-        UpdateFormatLabel();
-        UpdateSmartImagePanel();
 
         SmartDocFormatCombo.SelectedIndex = Settings.Default.SmartDocumentTarget?.ToLowerInvariant() switch
         {
